@@ -26,7 +26,7 @@ namespace SynthSurvivor
             if (characterMotor) Rooted.Add(characterMotor);
             arsenal.DomainStart = Time.time;
             control.Animate("Domain", Duration);
-            SynthDomainVisual.Create(characterBody, centre, Duration);
+            SynthDomainVisual.Create(characterBody, centre, Duration, Swords(arsenal));
             Util.PlaySound("Play_merc_R_end", gameObject);
         }
         public override void FixedUpdate()

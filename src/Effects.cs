@@ -307,6 +307,7 @@ namespace SynthSurvivor
     }
     else
     { // closing inward and rising
+     float k=Mathf.Clamp01((t-Fly-Hold)/Rip);
      // Over the bodies, then down through them. The arc starts at the landing and finishes two
      // radii past it, on the far side of the ring.
      var inward=centre*2f-post[i];

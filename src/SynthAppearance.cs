@@ -16,12 +16,12 @@ namespace SynthSurvivor
         /// process shares the same instances. Tailor groups geometry by material reference, so
         /// reusing them keeps one renderer per material.
         /// </summary>
-        public static Material Armor => armor ??= SynthGeometry.Mat("SynthWeatheredArmor", new Color(.49f, .455f, .395f), emission: .32f);
-        private static Material Edge => edge ??= SynthGeometry.Mat("SynthArmorEdges", new Color(.48f, .44f, .38f), emission: .35f);
-        private static Material Vest => vest ??= SynthGeometry.Mat("SynthCharcoal", new Color(.11f, .105f, .115f), emission: .05f);
-        private static Material Leather => leather ??= SynthGeometry.Mat("SynthHarnessLeather", new Color(.26f, .215f, .18f), emission: .12f);
-        private static Material Shadow => hoodShadow ??= SynthGeometry.Mat("SynthMaskShadow", new Color(.025f, .025f, .029f), emission: .05f);
-        private static Material Lining => lining ??= SynthGeometry.Mat("SynthCoatLining", new Color(.16f, .055f, .065f), emission: .05f);
+        public static Material Armor => armor ??= SynthGeometry.Mat("SynthWeatheredArmor", new Color(.49f, .455f, .395f), spec: .32f);
+        private static Material Edge => edge ??= SynthGeometry.Mat("SynthArmorEdges", new Color(.48f, .44f, .38f), spec: .35f);
+        private static Material Vest => vest ??= SynthGeometry.Mat("SynthCharcoal", new Color(.11f, .105f, .115f), spec: .05f);
+        private static Material Leather => leather ??= SynthGeometry.Mat("SynthHarnessLeather", new Color(.26f, .215f, .18f), spec: .12f);
+        private static Material Shadow => hoodShadow ??= SynthGeometry.Mat("SynthMaskShadow", new Color(.025f, .025f, .029f), spec: .05f);
+        private static Material Lining => lining ??= SynthGeometry.Mat("SynthCoatLining", new Color(.16f, .055f, .065f), spec: .05f);
 
         public static void Build(Transform model, SynthModel visual)
         {
