@@ -1,17 +1,44 @@
 // The start: does the host's part of the game for Synth.dll and prints what happened.
+// dotnet run --project host -- [--options] [--profile FILE] [--enemies N] [--hostile] [SKILL_TOKEN ...] [--do "SCRIPT"]
 using System;
 using System.IO;
 
 string config = Path.Combine(Directory.GetCurrentDirectory(), "config");
-bool options = Array.IndexOf(args, "--options") >= 0;
+var settings = new RunSettings();
+bool options = false;
+for (int i = 0; i < args.Length; i++)
+{
+    switch (args[i])
+    {
+        case "--options": options = true; break;
+        case "--profile": settings.ProfilePath = args[++i]; break;
+        case "--enemies": settings.Enemies = int.Parse(args[++i]); break;
+        case "--hostile": settings.Hostile = true; break;
+        case "--do": settings.Script = args[++i]; break;
+        default: settings.Tokens.Add(args[i]); break;
+    }
+}
 try
 {
     SynthHost.Boot(config, options);
     foreach (string line in SynthHost.Registered()) Console.WriteLine(line);
-    return 0;
 }
 catch (Exception e)
 {
     Console.Error.WriteLine("Load failed: " + e);
     return 1;
+}
+if (settings.Tokens.Count == 0 && settings.Script == null) return 0;
+try
+{
+    SynthRun run = SynthRun.Start(settings);
+    run.Do(run.DefaultScript());
+    run.Summary();
+    run.End();
+    return UnityEngine.Engine.Errors.Count == 0 ? 0 : 3;
+}
+catch (Exception e)
+{
+    Console.Error.WriteLine(e is InvalidOperationException || e is ArgumentException ? e.Message : "Run failed: " + e);
+    return 2;
 }

@@ -63,6 +63,7 @@ namespace BepInEx.Bootstrap
                 if ((d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !Provided.Contains(d.DependencyGUID) && !PluginInfos.ContainsKey(d.DependencyGUID))
                     throw new InvalidOperationException($"Could not load [{meta.Name} {meta.Version}] because it has missing dependencies: {d.DependencyGUID}");
             var go = new GameObject(meta.GUID);
+            Engine.Persist(go);
             var config = new ConfigFile(Path.Combine(configFolder, meta.GUID + ".cfg"), true);
             var logger = new ManualLogSource(meta.Name);
             var info = new PluginInfo { Metadata = meta };

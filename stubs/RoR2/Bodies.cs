@@ -96,7 +96,8 @@ namespace RoR2
         public void SetBuffCount(BuffIndex i, int count)
         {
             if (i == BuffIndex.None) return;
-            buffs[Slot(i)] = Math.Max(0, count);
+            int slot = Slot(i);
+            buffs[slot] = Math.Max(0, count);
             if (count <= 0) timed.RemoveAll(t => t.buff == i);
             MarkAllStatsDirty();
         }
@@ -172,7 +173,7 @@ namespace RoR2
                 if (Time.time >= timed[i].until)
                 {
                     BuffIndex b = timed[i].buff; timed.RemoveAt(i);
-                    buffs[Slot(b)] = Math.Max(0, buffs[Slot(b)] - 1); statsDirty = true;
+                    int slot = Slot(b); buffs[slot] = Math.Max(0, buffs[slot] - 1); statsDirty = true;
                 }
             if (statsDirty) RecalculateStats();
         }

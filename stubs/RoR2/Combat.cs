@@ -175,7 +175,7 @@ namespace RoR2.Projectile
     public class ProjectileManager : MonoBehaviour
     {
         static ProjectileManager self;
-        public static ProjectileManager instance => self ? self : self = new GameObject("ProjectileManager").AddComponent<ProjectileManager>();
+        public static ProjectileManager instance { get { if (!self) { var go = new GameObject("ProjectileManager"); Engine.Persist(go); self = go.AddComponent<ProjectileManager>(); } return self; } }
         public void FireProjectile(FireProjectileInfo info)
         {
             if (!info.projectilePrefab) return;

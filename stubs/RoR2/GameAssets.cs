@@ -38,7 +38,7 @@ namespace RoR2
                 "_SpecularStrength", "_SpecularExponent", "_Smoothness", "_FresnelMask", "_FresnelBoost", "_FlowHeightmap", "_FlowHeightRamp", "_FlowEmissionStrength", "_FresnelRamp", "_FresnelOn", "_FlowmapOn", "_FlashColor");
             remap = Shader.Declare("Hopoo Games/FX/Cloud Remap", "_TintColor", "_MainTex", "_RemapTex");
             Shader.Declare("Standard", "_Color", "_MainTex", "_EmissionColor");
-            new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
+            var events = new GameObject("GlobalEventManager"); Engine.Persist(events); events.AddComponent<GlobalEventManager>();
             GameObject seeker = null, commando = null, master = null, arrow = null, fire = null, ward = null;
             Material voidOverlay = null;
             Addressables.Register("RoR2/DLC2/Seeker/SeekerBody.prefab", () => seeker ?? (seeker = SeekerBody()));

@@ -106,8 +106,9 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToList()) DestroyNow(c);
+                foreach (Component c in go.components.ToList()) if (!(c is Transform)) DestroyNow(c);
                 go.transform.parent?.children.Remove(go.transform);
+                go.transform.destroyed = true;
                 go.destroyed = true;
                 return;
             }
@@ -155,6 +156,18 @@ namespace UnityEngine
 
         /// <summary>Stand-in only: every live behaviour of a type (the game's own scene queries go through this).</summary>
         public static IEnumerable<T> Live<T>() where T : MonoBehaviour => live.OfType<T>().Where(b => b && b.gameObject.IsLive).ToList();
+
+        static readonly HashSet<GameObject> persistent = new HashSet<GameObject>();
+        /// <summary>Stand-in only: keeps a root object when the scene is cleared (Unity's DontDestroyOnLoad).</summary>
+        public static void Persist(GameObject go) => persistent.Add(go);
+        /// <summary>Stand-in only: ends the scene, as a stage change does: every live root object that is not kept is destroyed.</summary>
+        public static void ClearScene()
+        {
+            var roots = live.Select(b => b ? b.transform.root.gameObject : null).Concat(colliders.Select(c => c ? c.transform.root.gameObject : null))
+                .Where(g => g && g.IsLive && !persistent.Contains(g)).Distinct().ToList();
+            foreach (GameObject g in roots) DestroyNow(g);
+            doomed.Clear(); invokes.Clear();
+        }
 
         /// <summary>Stand-in only: a prefab root, inert until instantiated.</summary>
         public static GameObject Prefab(string name) => new GameObject(name) { isPrefab = true };

@@ -20,7 +20,7 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
-        bool on = true;
+        [SerializeField] bool on = true;
         public bool enabled { get => on; set => on = value; }
         public bool isTrigger;
         public Vector3 center;

@@ -252,8 +252,8 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        bool on = true;
-        Material[] materials = new Material[0];
+        [SerializeField] bool on = true;
+        [SerializeField] Material[] materials = new Material[0];
         public bool enabled { get => on; set => on = value; }
         public bool forceRenderingOff;
         public bool receiveShadows = true;
@@ -288,7 +288,7 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        Vector3[] points = new Vector3[2];
+        [SerializeField] Vector3[] points = new Vector3[2];
         public bool useWorldSpace = true, loop;
         public float startWidth = 1, endWidth = 1, widthMultiplier = 1;
         public AnimationCurve widthCurve;
@@ -349,14 +349,14 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
             public static implicit operator MinMaxGradient(Gradient g) => new MinMaxGradient(g);
         }
-        internal sealed class Data
+        [Serializable] internal sealed class Data
         {
             public bool playOnAwake = true; public MinMaxCurve startLifetime = 5, startSpeed = 5, startSize = 1, gravityModifier = 0, rateOverTime = 10, sizeOverLifetime = 1;
             public MinMaxGradient startColor = Color.white, colorOverLifetime = Color.white; public ParticleSystemSimulationSpace simulationSpace; public int maxParticles = 1000;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float angle = 25, radius = 1; public bool sizeEnabled, colorEnabled, emissionEnabled = true;
         }
         [SerializeField] internal Data data = new Data();
-        bool playing = true, emittingNow = true;
+        [SerializeField] bool playing = true, emittingNow = true;
         public bool isPlaying => playing;
         public bool isEmitting => playing && emittingNow;
         public void Play() { playing = true; emittingNow = true; }
