@@ -101,7 +101,7 @@ public sealed class SynthRun
         GameObject dummy = GameContent.GameBodies.First(b => b.name == "DummyBody");
         for (int i = 0; i < settings.Enemies; i++)
         {
-            var position = new Vector3((i - (settings.Enemies - 1) * 0.5f) * 2.5f, 0, 8f + (i % 2) * 1.5f);
+            var position = new Vector3((i - (settings.Enemies - 1) * 0.5f) * 2.5f, 0, 4f + (i % 2) * 1.5f);
             GameObject enemy = UnityEngine.Object.Instantiate(dummy, position, Quaternion.LookRotation(Vector3.back));
             enemy.name = "Dummy" + (i + 1);
             enemy.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;

@@ -60,7 +60,7 @@ namespace SynthSurvivor {
         /// </summary>
         public bool Usable(int i) { return SwordLaunch[i] <= 0f && Time.time >= SwordReady[i] && !(Surfing && i == 2); }
         public float HunterCooldown { get {
-            GenericSkill s = Body && Body.skillLocator ? Body.skillLocator.secondary : null;
+            GenericSkill s = Body && Body.skillLocator ? Body.skillLocator.primary : null;
             return s && s.skillDef && s.skillDef.skillNameToken == "SYNTH_HUNTERS_NAME" ? s.CalculateFinalRechargeInterval() : 0f;
         } }
         public int FreeSwords() { int c = 0; for (int i = 0; i < 5; i++) if (Usable(i)) c++; return c; }

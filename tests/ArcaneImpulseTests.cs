@@ -6,18 +6,10 @@ using Xunit;
 
 public class ArcaneImpulseTests
 {
-    static SynthRun Start(params string[] tokens)
-    {
-        Game.Boot();
-        var run = SynthRun.Start(new RunSettings { Tokens = tokens.ToList() });
-        run.Log.Clear();
-        return run;
-    }
-
     [Fact]
     public void Holding_primary_fires_bolts_that_hit_for_120_percent_and_build_Einklang()
     {
-        SynthRun run = Start("SYNTH_PRIMARY");
+        SynthRun run = Game.Start("SYNTH_PRIMARY");
         run.Do("hold skill1 2");
         Assert.Contains(run.Log, l => l.Contains("SynthBody hits Dummy1 for 13.2 = 120 % of damage (SynthArcaneImpulse, Primary"));
         Assert.True(run.Synth.GetBuffCount(SynthArsenal.Resonance) >= 3);
@@ -26,7 +18,7 @@ public class ArcaneImpulseTests
     [Fact]
     public void Einklang_stops_at_eight_stacks_and_each_stack_adds_three_percent_attack_speed()
     {
-        SynthRun run = Start("SYNTH_PRIMARY");
+        SynthRun run = Game.Start("SYNTH_PRIMARY");
         run.Do("hold skill1 7");
         Assert.True(run.Log.Count(l => l.Contains("hits Dummy1")) > 8);
         Assert.Equal(8, run.Synth.GetBuffCount(SynthArsenal.Resonance));
@@ -36,7 +28,7 @@ public class ArcaneImpulseTests
     [Fact]
     public void Einklang_decays_one_stack_per_half_second_from_three_seconds_after_the_last_hit()
     {
-        SynthRun run = Start("SYNTH_PRIMARY");
+        SynthRun run = Game.Start("SYNTH_PRIMARY");
         run.Do("hold skill1 2; wait 0.6");
         float lastHit = run.Log.Where(l => l.Contains("hits Dummy1")).Select(l => float.Parse(l.Trim().Split(' ')[0], CultureInfo.InvariantCulture)).Max();
         int stacks = run.Synth.GetBuffCount(SynthArsenal.Resonance);

@@ -10,4 +10,16 @@ static class Game
 {
     public static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "synth-tests-" + System.Environment.ProcessId);
     public static BaseUnityPlugin Boot() => SynthHost.Boot(ConfigFolder, false);
+
+    /// <summary>A run through the host's path: a profile file holding the given unlockables, the skill tokens, and the dummies.</summary>
+    public static SynthRun Start(string[] unlocks, int enemies, bool hostile, params string[] tokens)
+    {
+        Boot();
+        string profile = Path.Combine(Path.GetTempPath(), "synth-profile-" + System.Environment.ProcessId + ".txt");
+        File.WriteAllLines(profile, unlocks);
+        var run = SynthRun.Start(new RunSettings { ProfilePath = profile, Enemies = enemies, Hostile = hostile, Tokens = new System.Collections.Generic.List<string>(tokens) });
+        run.Log.Clear();
+        return run;
+    }
+    public static SynthRun Start(params string[] tokens) => Start(new string[0], 1, false, tokens);
 }
