@@ -165,7 +165,7 @@ namespace SynthSurvivor
                 int burstKills = 0;
                 // Counts bodies the burst leaves dead. The goal fires on exactly the fourth.
                 SynthFx.Area(owner, at, Radius, BurstCoefficient, 1f, DamageSource.Secondary,
-                    x => { if (x.healthComponent && !x.healthComponent.alive && ++burstKills == 4) SynthGoals.Done(owner, "ToXSynthKaefig"); });
+                    x => { if (x.healthComponent && !x.healthComponent.alive && ++burstKills == 4) SynthGoals.Done(owner, SynthGoals.Kaefig); });
                 Util.PlaySound("Play_mage_m2_impact", gameObject);
                 foreach (Transform s in swords)
                 {

@@ -97,7 +97,7 @@ namespace SynthSurvivor
                 if (!goal && touched.Count >= 6)
                 {
                     goal = true;
-                    SynthGoals.Done(characterBody, "ToXSynthKaefig");
+                    SynthGoals.Done(characterBody, SynthGoals.Kaefig);
                 }
                 CharacterBody body = box.healthComponent.body;
                 // The push applies only on the burst, and never to champions or bodies without a
