@@ -153,6 +153,22 @@ public sealed class SynthRun
         }
     }
 
+    Vector3 lastPosition;
+    float nextStatus;
+    /// <summary>Where Synth is: a jump of more than 2 m in one frame is a teleport; while she moves, her speed and height every half second.</summary>
+    void Movement()
+    {
+        if (!Synth) return;
+        Vector3 now = Synth.footPosition;
+        if (Vector3.Distance(now, lastPosition) > 2f) Write($"{T} Synth moves from {lastPosition} to {now} in one frame");
+        lastPosition = now;
+        CharacterMotor motor = Synth.characterMotor;
+        float speed = Vector3.ProjectOnPlane(motor.velocity, Vector3.up).magnitude;
+        if (Elapsed < nextStatus || (speed < 0.1f && motor.isGrounded)) return;
+        nextStatus = Elapsed + 0.5f;
+        Write($"{T} Synth at {now}, speed {F(speed)}, height {F(now.y)}{(motor.isGrounded ? "" : " (in the air)")}");
+    }
+
     /// <summary>One frame: the held keys reach the input bank, then the game steps.</summary>
     public void Frame()
     {
@@ -169,6 +185,7 @@ public sealed class SynthRun
         }
         Engine.Step(Time.fixedDeltaTime);
         Buffs();
+        Movement();
     }
 
     public void Wait(float seconds) { for (int i = 0, n = Mathf.Max(1, (int)Math.Round(seconds / Time.fixedDeltaTime)); i < n; i++) Frame(); }
