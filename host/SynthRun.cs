@@ -108,7 +108,8 @@ public sealed class SynthRun
             if (settings.Hostile) enemy.AddComponent<HostileDummy>().Target = run.Synth;
             run.Enemies.Add(enemy.GetComponent<CharacterBody>());
         }
-        run.Synth.inputBank.aimDirection = Vector3.forward;
+        // She aims at the ground 5 m ahead, among the dummies, as a player aiming into a crowd.
+        run.Synth.inputBank.aimDirection = new Vector3(0, 0, 5f) - run.Synth.inputBank.aimOrigin;
         GlobalEventManager.onServerDamageDealt += run.Damage;
         GlobalEventManager.onCharacterDeathGlobal += run.Death;
         GlobalEventManager.onRejectedHit += run.Rejected;

@@ -18,6 +18,8 @@ static class Game
         string profile = Path.Combine(Path.GetTempPath(), "synth-profile-" + System.Environment.ProcessId + ".txt");
         File.WriteAllLines(profile, unlocks);
         var run = SynthRun.Start(new RunSettings { ProfilePath = profile, Enemies = enemies, Hostile = hostile, Tokens = new System.Collections.Generic.List<string>(tokens) });
+        // Her 1 % crit chance is taken away so that every hit has its plain amount.
+        run.Synth.baseCrit = 0; run.Synth.RecalculateStats();
         run.Log.Clear();
         return run;
     }

@@ -26,6 +26,7 @@ public class SecondaryVariantTests
     public void Ansturm_sticks_for_100_percent_and_explodes_for_220_percent_045_seconds_later()
     {
         SynthRun run = Game.Start(All, 3, false, "SYNTH_COMET");
+        Cluster(run);
         run.Do("tap skill2; wait 1.5");
         string stick = run.Log.First(l => l.Contains("= 100 % of damage"));
         string blast = run.Log.First(l => l.Contains("= 220 % of damage"));
