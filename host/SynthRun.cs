@@ -170,6 +170,19 @@ public sealed class SynthRun
         Write($"{T} Synth at {now}, speed {F(speed)}, height {F(now.y)}{(motor.isGrounded ? "" : " (in the air)")}");
     }
 
+    readonly Dictionary<EntityStateMachine, string> shownStates = new Dictionary<EntityStateMachine, string>();
+    /// <summary>Each change of state on Synth's state machines.</summary>
+    void States()
+    {
+        if (!Synth) return;
+        foreach (EntityStateMachine machine in Synth.GetComponents<EntityStateMachine>())
+        {
+            string now = machine.state?.GetType().Name ?? "none";
+            if (shownStates.TryGetValue(machine, out string before) && before != now) Write($"{T} Synth {machine.customName}: {before} -> {now}");
+            shownStates[machine] = now;
+        }
+    }
+
     /// <summary>One frame: the held keys reach the input bank, then the game steps.</summary>
     public void Frame()
     {
@@ -186,6 +199,7 @@ public sealed class SynthRun
         }
         Engine.Step(Time.fixedDeltaTime);
         Buffs();
+        States();
         Movement();
     }
 
