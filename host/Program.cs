@@ -1,5 +1,5 @@
 // The start: does the host's part of the game for Synth.dll and prints what happened.
-// dotnet run --project host -- [--options] [--profile FILE] [--enemies N] [--hostile] [SKILL_TOKEN ...] [--do "SCRIPT"]
+// dotnet run --project host -- [--options] [--profile FILE] [--enemies N] [--health H] [--hostile] [SKILL_TOKEN ...] [--do "SCRIPT"]
 using System;
 using System.IO;
 
@@ -14,6 +14,7 @@ for (int i = 0; i < args.Length; i++)
         case "--profile": settings.ProfilePath = args[++i]; break;
         case "--enemies": settings.Enemies = int.Parse(args[++i]); break;
         case "--hostile": settings.Hostile = true; break;
+        case "--health": settings.EnemyHealth = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
         case "--do": settings.Script = args[++i]; break;
         default: settings.Tokens.Add(args[i]); break;
     }

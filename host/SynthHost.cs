@@ -33,6 +33,8 @@ public static class SynthHost
         PluginAssembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Synth.dll"));
         Plugin = Chainloader.Load(PluginAssembly, configFolder);
         RoR2Application.FinishLoading();
+        // The achievements live on the local user from here on.
+        AchievementManager.Install(SynthRun.Local, new[] { PluginAssembly });
         return Plugin;
     }
 

@@ -16,6 +16,8 @@ public sealed class RunSettings
 {
     public string ProfilePath;
     public int Enemies = 1;
+    /// <summary>The dummies' health, when not their own.</summary>
+    public float EnemyHealth;
     public bool Hostile;
     public List<string> Tokens = new List<string>();
     public string Script;
@@ -101,11 +103,12 @@ public sealed class SynthRun
         GameObject dummy = GameContent.GameBodies.First(b => b.name == "DummyBody");
         for (int i = 0; i < settings.Enemies; i++)
         {
-            var position = new Vector3((i - (settings.Enemies - 1) * 0.5f) * 2.5f, 0, 4f + (i % 2) * 1.5f);
+            var position = new Vector3((i - (settings.Enemies - 1) * 0.5f) * 1.5f, 0, 4f + (i % 2) * 1.5f);
             GameObject enemy = UnityEngine.Object.Instantiate(dummy, position, Quaternion.LookRotation(Vector3.back));
             enemy.name = "Dummy" + (i + 1);
             enemy.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
             if (settings.Hostile) enemy.AddComponent<HostileDummy>().Target = run.Synth;
+            if (settings.EnemyHealth > 0) enemy.GetComponent<CharacterBody>().baseMaxHealth = settings.EnemyHealth;
             run.Enemies.Add(enemy.GetComponent<CharacterBody>());
         }
         // She aims at the ground 5 m ahead, among the dummies, as a player aiming into a crowd.
@@ -113,6 +116,7 @@ public sealed class SynthRun
         GlobalEventManager.onServerDamageDealt += run.Damage;
         GlobalEventManager.onCharacterDeathGlobal += run.Death;
         GlobalEventManager.onRejectedHit += run.Rejected;
+        AchievementManager.onAchievementGranted += run.Granted;
         run.start = Time.time;
         run.Frame();
         run.Write($"{run.T} Synth spawned with {string.Join(", ", slots.Select(s => s.skillDef.skillName))}; health {F(run.Synth.healthComponent.health)}, damage {F(run.Synth.damage)}; {settings.Enemies} dummies");
@@ -124,6 +128,14 @@ public sealed class SynthRun
         GlobalEventManager.onServerDamageDealt -= Damage;
         GlobalEventManager.onCharacterDeathGlobal -= Death;
         GlobalEventManager.onRejectedHit -= Rejected;
+        AchievementManager.onAchievementGranted -= Granted;
+    }
+
+    /// <summary>An achievement granted: its reward is in the profile, which is saved when a file was given.</summary>
+    void Granted(string achievement, string reward)
+    {
+        Write($"{T} Achievement {achievement} granted: adds {reward} to the profile");
+        if (settings.ProfilePath != null) File.WriteAllLines(settings.ProfilePath, Local.userProfile.unlockables);
     }
 
     static string Name(CharacterBody b) => b ? b.name : "nobody";

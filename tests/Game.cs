@@ -12,12 +12,16 @@ static class Game
     public static BaseUnityPlugin Boot() => SynthHost.Boot(ConfigFolder, false);
 
     /// <summary>A run through the host's path: a profile file holding the given unlockables, the skill tokens, and the dummies.</summary>
+    public static readonly string ProfilePath = Path.Combine(Path.GetTempPath(), "synth-profile-" + System.Environment.ProcessId + ".txt");
     public static SynthRun Start(string[] unlocks, int enemies, bool hostile, params string[] tokens)
     {
+        File.WriteAllLines(ProfilePath, unlocks);
+        return Start(new RunSettings { ProfilePath = ProfilePath, Enemies = enemies, Hostile = hostile, Tokens = new System.Collections.Generic.List<string>(tokens) });
+    }
+    public static SynthRun Start(RunSettings settings)
+    {
         Boot();
-        string profile = Path.Combine(Path.GetTempPath(), "synth-profile-" + System.Environment.ProcessId + ".txt");
-        File.WriteAllLines(profile, unlocks);
-        var run = SynthRun.Start(new RunSettings { ProfilePath = profile, Enemies = enemies, Hostile = hostile, Tokens = new System.Collections.Generic.List<string>(tokens) });
+        var run = SynthRun.Start(settings);
         // Her 1 % crit chance is taken away so that every hit has its plain amount.
         run.Synth.baseCrit = 0; run.Synth.RecalculateStats();
         run.Log.Clear();

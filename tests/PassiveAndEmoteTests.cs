@@ -18,8 +18,10 @@ public class PassiveAndEmoteTests
         Assert.False(run.Synth.HasBuff(SynthGuard.Ready));
         run.Do("wait 1");
         Assert.Contains(run.Log, l => l.Contains("Dummy1 hits SynthBody for 8"));
-        run.Do("wait 9");
-        Assert.Equal(2, run.Log.Count(l => l.Contains("blocks a hit")));
+        run.Do("wait 10");
+        float[] blocks = run.Log.Where(l => l.Contains("blocks a hit")).Select(l => float.Parse(l.Trim().Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(2, blocks.Length);
+        Assert.InRange(blocks[1] - blocks[0], 9.99f, 11.01f);
     }
 
     /// <summary>Strikes Synth once a second, with the guard made ready before each strike that should be blocked.</summary>

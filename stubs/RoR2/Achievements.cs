@@ -64,9 +64,13 @@ namespace RoR2.Achievements
         public virtual void OnUninstall() { SetServerTracked(false); }
         protected virtual void OnBodyRequirementMet() { }
         protected virtual void OnBodyRequirementBroken() { }
+        NetworkUser watchedUser;
         internal void Watch()
         {
-            CharacterBody body = localUser?.currentNetworkUser ? localUser.currentNetworkUser.GetCurrentBody() : null;
+            // A new network user (a new run) starts its server trackers afresh.
+            if (localUser?.currentNetworkUser != watchedUser && met) { met = false; OnBodyRequirementBroken(); }
+            watchedUser = localUser?.currentNetworkUser;
+            CharacterBody body = watchedUser ? watchedUser.GetCurrentBody() : null;
             bool now = body && (requiredBodyIndex == BodyIndex.None || body.bodyIndex == requiredBodyIndex);
             if (now == met) return;
             met = now;
