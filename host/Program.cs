@@ -1,5 +1,5 @@
 // The start: does the host's part of the game for Synth.dll and prints what happened.
-// dotnet run --project host -- [--options] [--profile FILE] [--enemies N] [--health H] [--hostile] [SKILL_TOKEN ...] [--do "SCRIPT"]
+// dotnet run --project host -- [--options] [--profile FILE] [--enemies N] [--health H] [--hostile] [--skin N] [SKILL_TOKEN ...] [--do "SCRIPT"]
 using System;
 using System.IO;
 
@@ -16,6 +16,7 @@ for (int i = 0; i < args.Length; i++)
         case "--hostile": settings.Hostile = true; break;
         case "--health": settings.EnemyHealth = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
         case "--do": settings.Script = args[++i]; break;
+        case "--skin": settings.Skin = int.Parse(args[++i]); break;
         default: settings.Tokens.Add(args[i]); break;
     }
 }
@@ -23,6 +24,7 @@ try
 {
     SynthHost.Boot(config, options);
     foreach (string line in SynthHost.Registered()) Console.WriteLine(line);
+    Console.WriteLine(SynthHost.CharacterSelect());
 }
 catch (Exception e)
 {

@@ -38,6 +38,16 @@ public static class SynthHost
         return Plugin;
     }
 
+    /// <summary>The character-select screen: the display prefab is instantiated and shown for a moment, with no body.</summary>
+    public static string CharacterSelect()
+    {
+        GameObject display = UnityEngine.Object.Instantiate(ContentAddition.Survivors.First().displayPrefab);
+        Engine.Step(0.1f);
+        string shown = "Character select: " + display.name + " shows " + SynthRun.Model(display.transform.GetChild(0));
+        UnityEngine.Object.DestroyImmediate(display);
+        return shown;
+    }
+
     static string Name(string token) => $"{token} \"{Language.GetString(token)}\"";
 
     /// <summary>What the plug-in registered, one line per entry.</summary>

@@ -21,6 +21,8 @@ public sealed class RunSettings
     public bool Hostile;
     public List<string> Tokens = new List<string>();
     public string Script;
+    /// <summary>The skin's index in the model's skin list (0 is the default skin).</summary>
+    public int Skin;
 }
 
 /// <summary>A dummy that strikes Synth once a second for a fixed share of her health (--hostile).</summary>
@@ -97,6 +99,11 @@ public sealed class SynthRun
         user.localUser = Local; user.master = run.Master; Local.currentNetworkUser = user;
         masterObject.AddComponent<PlayerCharacterMasterController>().networkUser = user;
         run.Synth = run.Master.SpawnBody(Vector3.zero, Quaternion.identity);
+        ModelSkinController skinList = run.Synth.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+        if (settings.Skin < 0 || settings.Skin >= skinList.skins.Length) throw new ArgumentException("No skin " + settings.Skin);
+        UnlockableDef skinLock = skinList.skins[settings.Skin].unlockableDef;
+        if (skinLock && !Local.userProfile.HasUnlockable(skinLock)) throw new InvalidOperationException($"Skin refused: skin {settings.Skin} needs the unlockable {skinLock.cachedName}");
+        run.Synth.skinIndex = (uint)settings.Skin;
         SkillLocator skills = run.Synth.skillLocator;
         GenericSkill[] slots = { skills.primary, skills.secondary, skills.utility, skills.special };
         for (int i = 0; i < 4; i++) if (loadout[i]) slots[i].SetBaseSkill(loadout[i]);
@@ -120,6 +127,7 @@ public sealed class SynthRun
         run.start = Time.time;
         run.Frame();
         run.Write($"{run.T} Synth spawned with {string.Join(", ", slots.Select(s => s.skillDef.skillName))}; health {F(run.Synth.healthComponent.health)}, damage {F(run.Synth.damage)}; {settings.Enemies} dummies");
+        run.Write($"{run.T} {Model(run.Synth.modelLocator.modelTransform)}");
         return run;
     }
 
@@ -139,6 +147,20 @@ public sealed class SynthRun
     }
 
     static string Name(CharacterBody b) => b ? b.name : "nobody";
+
+    /// <summary>A model as the host reports it: its name, its floating swords (and how many show), its skin and the colours of its materials.</summary>
+    public static string Model(Transform model)
+    {
+        Transform swords = model.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "SynthFloatingSwords");
+        int shown = swords ? Enumerable.Range(0, swords.childCount).Count(i => swords.GetChild(i).localScale != Vector3.zero) : 0;
+        ModelSkinController skins = model.GetComponent<ModelSkinController>();
+        string skin = skins && skins.currentSkinIndex >= 0 ? $"skin {skins.currentSkinIndex} \"{Language.GetString(skins.skins[skins.currentSkinIndex].nameToken)}\"" : "no skin applied";
+        CharacterModel cm = model.GetComponent<CharacterModel>();
+        var colours = cm.baseRendererInfos.Select(i => i.defaultMaterial).Where(m => m && m.HasProperty("_Color")).GroupBy(m => m.name).Take(5)
+            .Select(g => $"{g.Key} {g.First().GetColor("_Color")}");
+        string overlays = cm.Overlays.Any() ? "; overlays " + string.Join(", ", cm.Overlays.Select(m => m.name)) : "";
+        return $"Model {model.name}: {(swords ? swords.childCount : 0)} floating swords ({shown} shown), {cm.baseRendererInfos.Length} renderer infos, {skin}; materials {string.Join(", ", colours)}{overlays}";
+    }
 
     void Damage(DamageReport r)
     {

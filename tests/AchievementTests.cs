@@ -98,6 +98,8 @@ public class AchievementTests
         KillTheFinalBoss(run);
         Assert.Contains(run.Log, l => l.Contains("Achievement EllaDorSynthGoldklinge granted: adds Skins.Synth.Goldklinge"));
         Assert.Contains("Skins.Synth.Goldklinge", File.ReadAllLines(Game.ProfilePath));
+        SynthRun gold = Game.Start(new RunSettings { ProfilePath = Game.ProfilePath, Skin = 4, Tokens = { "SYNTH_PRIMARY" } });
+        Assert.Equal(4, gold.Synth.modelLocator.modelTransform.GetComponent<ModelSkinController>().currentSkinIndex);
     }
 
     [Fact]

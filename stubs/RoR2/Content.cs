@@ -207,13 +207,18 @@ namespace RoR2
             CharacterModel cm = model.GetComponent<CharacterModel>();
             if (cm && infos.Count > 0) cm.baseRendererInfos = infos.ToArray();
         }
+        /// <summary>The node in a copy of the root's hierarchy that stands where the given node stands under the root.</summary>
         static Transform Path(Transform target, Transform root, Transform node)
         {
-            if (node == root) return target;
             if (node == null || !node.IsChildOf(root)) return null;
-            var names = new List<string>();
-            for (Transform t = node; t != root; t = t.parent) names.Insert(0, t.name);
-            return target.Find(string.Join("/", names));
+            var steps = new List<int>();
+            for (Transform t = node; t != root; t = t.parent)
+            {
+                int i = 0; while (t.parent.GetChild(i) != t) i++;
+                steps.Insert(0, i);
+            }
+            foreach (int i in steps) { if (i >= target.childCount) return null; target = target.GetChild(i); }
+            return target;
         }
     }
 
@@ -222,6 +227,8 @@ namespace RoR2
         public SkinDef[] skins = new SkinDef[0];
         public int currentSkinIndex = -1;
         public AssetOrDirectReference<RuntimeAnimatorController> animatorControllerRef;
+        /// <summary>A body's model wears the skin its body was given (the loadout's skin).</summary>
+        void Start() { CharacterModel model = GetComponent<CharacterModel>(); if (model && model.body) ApplySkin((int)model.body.skinIndex); }
         public void ApplySkin(int index)
         {
             if (index < 0 || index >= skins.Length) return;
