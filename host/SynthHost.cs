@@ -72,5 +72,9 @@ public static class SynthHost
         foreach (GameObject m in ContentAddition.Masters)
             yield return $"AI master {m.name} for body {m.GetComponent<CharacterMaster>().bodyPrefab.name}";
         yield return "Network messages: " + string.Join(", ", R2API.Networking.NetworkingAPI.MessageTypes.Select(t => t.Name));
+        yield return $"Config {Plugin.Config.ConfigFilePath}: " + string.Join(", ", Plugin.Config.Entries.Select(e => $"[{e.Definition.Section}] {e.Definition.Key} = {Convert.ToString(e.BoxedValue, System.Globalization.CultureInfo.InvariantCulture)}"));
+        foreach (var (guid, name, option) in RiskOfOptions.ModSettingsManager.Options)
+            if (option is RiskOfOptions.Options.StepSliderOption slider)
+                yield return FormattableString.Invariant($"Options slider {name}: {slider.Entry.Definition.Key} from {slider.Config.min} to {slider.Config.max} step {slider.Config.increment}, value {slider.Entry.BoxedValue}");
     }
 }

@@ -51,6 +51,7 @@ namespace SynthSurvivor
         {
             Instance = this;
             FeralTune.Load(Config);
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions")) FeralTune.Options();
             // Every registration failure is logged and rethrown so a half-loaded character does
             // not go unnoticed.
             try
