@@ -31,17 +31,26 @@ catch (Exception e)
     Console.Error.WriteLine("Load failed: " + e);
     return 1;
 }
-if (settings.Tokens.Count == 0 && settings.Script == null) return 0;
-try
+int exit = 0;
+if (settings.Tokens.Count > 0 || settings.Script != null)
 {
-    SynthRun run = SynthRun.Start(settings);
-    run.Do(run.DefaultScript());
-    run.Summary();
-    run.End();
-    return UnityEngine.Engine.Errors.Count == 0 ? 0 : 3;
+    try
+    {
+        SynthRun run = SynthRun.Start(settings);
+        run.Do(run.DefaultScript());
+        run.Summary();
+        run.End();
+        if (UnityEngine.Engine.Errors.Count > 0) exit = 3;
+    }
+    catch (Exception e)
+    {
+        Console.Error.WriteLine(e is InvalidOperationException || e is ArgumentException ? e.Message : "Run failed: " + e);
+        exit = 2;
+    }
 }
-catch (Exception e)
-{
-    Console.Error.WriteLine(e is InvalidOperationException || e is ArgumentException ? e.Message : "Run failed: " + e);
-    return 2;
-}
+// The game quits: the plug-in's object is destroyed, and OnDestroy takes its patches off.
+int Patched() => System.Linq.Enumerable.Count(HarmonyLib.Harmony.GetAllPatchedMethods(), m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains("com.ellador.synth"));
+int before = Patched();
+UnityEngine.Object.DestroyImmediate(SynthHost.Plugin.gameObject);
+Console.WriteLine($"Quit: methods patched by Synth before {before}, after {Patched()}");
+return exit;

@@ -7,26 +7,12 @@ using Xunit;
 /// <summary>Config and options are read when the plug-in starts, so each test starts the host afresh in its own folder.</summary>
 public class ConfigTests
 {
-    static (int exit, string[] lines) Host(string folder, params string[] args)
-    {
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SynthHost.dll"));
-        foreach (string a in args) start.ArgumentList.Add(a);
-        using Process host = Process.Start(start);
-        string output = host.StandardOutput.ReadToEnd();
-        host.StandardError.ReadToEnd();
-        host.WaitForExit();
-        return (host.ExitCode, output.Split('\n'));
-    }
-
-    static string Folder() { string f = Path.Combine(Path.GetTempPath(), "synth-host-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(Path.Combine(f, "config")); return f; }
-
     [Fact]
     public void A_value_in_the_config_file_reaches_the_pose_clamped_to_its_range_and_the_file_lists_all_twelve()
     {
-        string folder = Folder(), file = Path.Combine(folder, "config", "com.ellador.synth.cfg");
+        string folder = Game.Folder(), file = Path.Combine(folder, "config", "com.ellador.synth.cfg");
         File.WriteAllLines(file, new[] { "[Raubtierlauf Pose]", "Hüfte absenken = 5", "Knie beugen = 70" });
-        var (exit, lines) = Host(folder);
+        var (exit, lines) = Game.Host(folder);
         Assert.Equal(0, exit);
         string config = lines.Single(l => l.StartsWith("Config "));
         Assert.Contains("[Raubtierlauf Pose] Hüfte absenken = 0.9,", config);
@@ -39,13 +25,13 @@ public class ConfigTests
     [Fact]
     public void The_options_menu_gets_twelve_sliders_only_when_its_plugin_is_loaded()
     {
-        var (exit, lines) = Host(Folder(), "--options");
+        var (exit, lines) = Game.Host(Game.Folder(), "--options");
         Assert.Equal(0, exit);
         string[] sliders = lines.Where(l => l.StartsWith("Options slider Synth: ")).ToArray();
         Assert.Equal(12, sliders.Length);
         Assert.Contains("Options slider Synth: Hüfte absenken from 0 to 0.9 step 0.01, value 0.3", sliders);
         Assert.Contains("Options slider Synth: Knie beugen from 0 to 120 step 1, value 62", sliders);
-        var (plainExit, plain) = Host(Folder());
+        var (plainExit, plain) = Game.Host(Game.Folder());
         Assert.Equal(0, plainExit);
         Assert.DoesNotContain(plain, l => l.StartsWith("Options slider"));
     }

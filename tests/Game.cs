@@ -1,5 +1,7 @@
 // Test helper: the stand-in game is process-wide, so the plug-in is loaded once through the host's
 // path and every test runs on that one game, one at a time.
+using System;
+using System.Diagnostics;
 using System.IO;
 using BepInEx;
 using Xunit;
@@ -28,4 +30,19 @@ static class Game
         return run;
     }
     public static SynthRun Start(params string[] tokens) => Start(new string[0], 1, false, tokens);
+
+    /// <summary>Starts the host as its own process in the given folder and returns its exit code and output lines.</summary>
+    public static (int exit, string[] lines) Host(string folder, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SynthHost.dll"));
+        foreach (string a in args) start.ArgumentList.Add(a);
+        using Process host = Process.Start(start);
+        string output = host.StandardOutput.ReadToEnd();
+        host.StandardError.ReadToEnd();
+        host.WaitForExit();
+        return (host.ExitCode, output.Split('\n'));
+    }
+
+    public static string Folder() { string f = Path.Combine(Path.GetTempPath(), "synth-host-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(Path.Combine(f, "config")); return f; }
 }

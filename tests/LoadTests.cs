@@ -37,4 +37,12 @@ public class LoadTests
         }
         finally { Chainloader.Provided.Add("com.bepis.r2api.networking"); }
     }
+
+    [Fact]
+    public void Quitting_the_game_takes_the_plugins_patches_off()
+    {
+        var (exit, lines) = Game.Host(Game.Folder());
+        Assert.Equal(0, exit);
+        Assert.Contains("Quit: methods patched by Synth before 7, after 0", lines);
+    }
 }

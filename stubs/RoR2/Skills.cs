@@ -28,7 +28,7 @@ namespace RoR2.Skills
         public virtual bool CanExecute(GenericSkill skill)
         {
             EntityStateMachine machine = skill.StateMachine;
-            return IsReady(skill) && machine && !machine.HasPendingState() && machine.CanInterruptState(interruptPriority);
+            return skill.IsReady() && machine && !machine.HasPendingState() && machine.CanInterruptState(interruptPriority);
         }
         public virtual void OnExecute(GenericSkill skill)
         {
