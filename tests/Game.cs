@@ -31,6 +31,16 @@ static class Game
     }
     public static SynthRun Start(params string[] tokens) => Start(new string[0], 1, false, tokens);
 
+    /// <summary>The goals the plug-in raises while the action runs.</summary>
+    public static System.Collections.Generic.List<string> Goals(Action action)
+    {
+        var goals = new System.Collections.Generic.List<string>();
+        Action<RoR2.CharacterBody, string> seen = (body, id) => goals.Add(id);
+        SynthSurvivor.SynthGoals.Reached += seen;
+        try { action(); } finally { SynthSurvivor.SynthGoals.Reached -= seen; }
+        return goals;
+    }
+
     /// <summary>Starts the host as its own process in the given folder and returns its exit code and output lines.</summary>
     public static (int exit, string[] lines) Host(string folder, params string[] args)
     {

@@ -27,13 +27,8 @@ public class PassiveAndEmoteTests
     /// <summary>Strikes Synth once a second, with the guard made ready before each strike that should be blocked.</summary>
     static List<string> Strikes(SynthRun run, string pattern)
     {
-        var goals = new List<string>();
-        Action<CharacterBody, string> seen = (b, id) => goals.Add(id);
-        SynthGoals.Reached += seen;
         SynthGuardState guard = run.Synth.GetComponent<SynthGuardState>();
-        try { foreach (char c in pattern) { if (c == 'b') guard.ReadyAt = 0; run.Do("wait 1"); } }
-        finally { SynthGoals.Reached -= seen; }
-        return goals;
+        return Game.Goals(() => { foreach (char c in pattern) { if (c == 'b') guard.ReadyAt = 0; run.Do("wait 1"); } });
     }
 
     [Fact]

@@ -12,16 +12,6 @@ public class SecondaryVariantTests
     static readonly string[] All = { "Skills.Synth.Klingenschritt", "Skills.Synth.Klingenkaefig", "Skills.Synth.Spiegelklinge" };
     static float At(string line) => float.Parse(line.Trim().Split(' ')[0], CultureInfo.InvariantCulture);
 
-    /// <summary>The goals the plug-in raises while the action runs.</summary>
-    static List<string> Goals(Action action)
-    {
-        var goals = new List<string>();
-        Action<CharacterBody, string> seen = (body, id) => goals.Add(id);
-        SynthGoals.Reached += seen;
-        try { action(); } finally { SynthGoals.Reached -= seen; }
-        return goals;
-    }
-
     [Fact]
     public void Ansturm_sticks_for_100_percent_and_explodes_for_220_percent_045_seconds_later()
     {
@@ -42,7 +32,7 @@ public class SecondaryVariantTests
         run.Do("tap skill2; wait 0.55");
         Assert.DoesNotContain(run.Log, l => l.Contains("= 220 % of damage"));
         foreach (CharacterBody e in run.Enemies) e.healthComponent.health = 5f;
-        Assert.Contains(SynthGoals.Schritt, Goals(() => run.Do("wait 1")));
+        Assert.Contains(SynthGoals.Schritt, Game.Goals(() => run.Do("wait 1")));
     }
 
     /// <summary>Puts the dummies close around the aim line, 5 m ahead.</summary>
@@ -69,10 +59,10 @@ public class SecondaryVariantTests
         Cluster(run);
         foreach (CharacterBody e in run.Enemies) e.healthComponent.health = 70f;
         Vector3 centre = SynthArsenal.Target(run.Synth), outer = run.Enemies[3].corePosition;
-        var goals = Goals(() => run.Do("tap skill2; wait 1.5"));
+        var goals = Game.Goals(() => run.Do("tap skill2; wait 1.5"));
         Assert.True(run.Log.Count(l => l.Contains("= 80 % of damage")) >= 8);
         Assert.True(Vector3.Distance(run.Enemies[3].corePosition, centre) < Vector3.Distance(outer, centre) - 0.5f, "pulled toward the orb");
-        goals.AddRange(Goals(() => run.Do("wait 2.5")));
+        goals.AddRange(Game.Goals(() => run.Do("wait 2.5")));
         Assert.Equal(4, run.Log.Count(l => l.Contains("dies")));
         Assert.Contains(SynthGoals.Kaefig, goals);
     }

@@ -16,11 +16,7 @@ public class UtilityVariantTests
     {
         SynthRun run = Game.Start(All, 3, false, "SYNTH_SWAP");
         foreach (CharacterBody e in run.Enemies) e.healthComponent.health = 20f;
-        var goals = new List<string>();
-        Action<CharacterBody, string> seen = (b, id) => goals.Add(id);
-        SynthGoals.Reached += seen;
-        try { run.Do("tap skill3; wait 1; tap skill3; wait 0.5"); }
-        finally { SynthGoals.Reached -= seen; }
+        var goals = Game.Goals(() => run.Do("tap skill3; wait 1; tap skill3; wait 0.5"));
         Assert.Contains(run.Log, l => l.Contains("Synth moves from"));
         Assert.True(run.Synth.footPosition.z > 2.5f);
         Assert.Contains(run.Log, l => l.Contains("= 300 % of damage (direct, Utility"));
