@@ -177,7 +177,6 @@ namespace RoR2
                 }
             if (statsDirty) RecalculateStats();
         }
-        public CharacterMaster GetMaster() => master;
     }
 
     public class HealthComponent : MonoBehaviour
@@ -243,7 +242,6 @@ namespace RoR2
         {
             public bool down; bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool now) { wasDown = down; down = now; }
         }
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
@@ -251,7 +249,6 @@ namespace RoR2
         public Vector3 aimOrigin => transform.position + Vector3.up * 1.4f;
         Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set => aim = value.normalized; }
-        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -261,7 +258,6 @@ namespace RoR2
         CharacterBody body;
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public CharacterBody GetBody() => body ? body : null;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
         /// <summary>Spawns this master's body at a point (as the game's stage does for each player).</summary>
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

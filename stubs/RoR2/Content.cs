@@ -45,7 +45,6 @@ namespace RoR2
     public static class BuffCatalog
     {
         internal static readonly List<BuffDef> defs = new List<BuffDef>();
-        public static int buffCount => defs.Count;
         public static BuffDef GetBuffDef(BuffIndex i) => (int)i >= 0 && (int)i < defs.Count ? defs[(int)i] : null;
         internal static void Add(BuffDef def) { if (def.buffIndex != BuffIndex.None) return; def.buffIndex = (BuffIndex)defs.Count; defs.Add(def); }
     }
@@ -63,11 +62,6 @@ namespace RoR2
         }
     }
 
-    public static class SurvivorCatalog
-    {
-        internal static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => defs;
-    }
 
     public static class UnlockableCatalog
     {
@@ -140,7 +134,6 @@ namespace RoR2
     public class TeleporterInteraction : MonoBehaviour
     {
         public static event Action<TeleporterInteraction> onTeleporterChargedGlobal;
-        public void Charged() => onTeleporterChargedGlobal?.Invoke(this);
     }
 
     public static class RoR2Content
@@ -302,7 +295,6 @@ namespace RoR2
             foreach (BuffDef b in R2API.ContentAddition.buffDefs) BuffCatalog.Add(b);
             foreach (GameObject b in GameBodies) BodyCatalog.Add(b);
             foreach (GameObject b in R2API.ContentAddition.bodyPrefabs) BodyCatalog.Add(b);
-            foreach (SurvivorDef s in R2API.ContentAddition.survivorDefs) if (!SurvivorCatalog.defs.Contains(s)) SurvivorCatalog.defs.Add(s);
             foreach (UnlockableDef u in R2API.ContentAddition.unlockableDefs) if (!UnlockableCatalog.defs.Contains(u)) UnlockableCatalog.defs.Add(u);
         }
         /// <summary>The game's own body prefabs, registered by the stand-in content.</summary>

@@ -232,6 +232,5 @@ namespace UnityEngine
         /// <summary>Stand-in: the host lets a key go.</summary>
         public static void Release(KeyCode key) => held.Remove(key);
         internal static void EndFrame() => pressed.Clear();
-        internal static void Reset() { held.Clear(); pressed.Clear(); }
     }
 }

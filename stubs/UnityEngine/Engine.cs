@@ -22,7 +22,6 @@ namespace UnityEngine
         public static readonly List<Exception> Errors = new List<Exception>();
         /// <summary>Hooks the stand-in game adds to each fixed step (before and after the behaviours).</summary>
         public static event Action BeforeFixedUpdate, AfterFixedUpdate;
-        public static int Frame { get; private set; }
 
         static Messages Of(Type type)
         {
@@ -136,7 +135,6 @@ namespace UnityEngine
 
         static void Tick()
         {
-            Frame++;
             Time.deltaTime = Time.fixedDeltaTime;
             Time.time += Time.fixedDeltaTime;
             foreach (MonoBehaviour b in Ordered()) if (Runs(b) && !b.started) { b.started = true; Call(b, Of(b.GetType()).Start); }

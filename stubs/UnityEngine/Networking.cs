@@ -56,9 +56,7 @@ namespace UnityEngine.Networking
         public void Write(bool v) => w.Write(v);
         public void Write(byte v) => w.Write(v);
         public void Write(int v) => w.Write(v);
-        public void Write(uint v) => w.Write(v);
         public void Write(float v) => w.Write(v);
-        public void Write(string v) => w.Write(v ?? "");
         public void Write(Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
         public void Write(NetworkInstanceId v) => w.Write(v.Value);
     }
@@ -70,9 +68,7 @@ namespace UnityEngine.Networking
         public bool ReadBoolean() => r.ReadBoolean();
         public byte ReadByte() => r.ReadByte();
         public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
-        public string ReadString() => r.ReadString();
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
     }

@@ -65,7 +65,6 @@ namespace UnityEngine
         public void SetTexture(string p, Texture t) => textures[p] = t;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public class Texture : Object
