@@ -128,7 +128,7 @@ namespace SynthSurvivor
                 tailor.Strap(new Vector3(high.x-side*.180f,shoulders-.070f,chestZ-.140f), new Vector3(low.x+side*.140f,chestMass+.055f,chestZ-.125f), .043f, tailor.W(chest), tailor.W(pelvis), Leather);
             }
             tailor.Box(new Vector3(high.x-.020f,shoulders-.200f,chestZ+.167f), new Vector3(.058f,.045f,.014f), tailor.W(chest), Armor);
-            tailor.Loft(new[] { low + Vector3.up*.015f, low + Vector3.down*.047f }, new[] { new Vector2(.18f,.13f), new Vector2(.18f,.13f) },
+            tailor.Loft(new[] { low + Vector3.down*.047f, low + Vector3.up*.015f }, new[] { new Vector2(.18f,.13f), new Vector2(.18f,.13f) },
                 new[] { tailor.W(pelvis), tailor.W(pelvis) }, 10, Leather);
 
             // Rectangular buckle frame on the front of the belt.
@@ -393,7 +393,8 @@ namespace SynthSurvivor
             public void Loft(Vector3[] centres,Vector2[] radii,BoneWeight[] boneWeights,int count,Material mat)
             {
               // Rings lie in the horizontal XZ plane, so lofts suit vertical runs. centres, radii
-              // and boneWeights must have equal length, with at least two entries.
+              // and boneWeights must have equal length, with at least two entries; centres run
+              // upward, so the faces point outward.
               var rings=new Vector3[centres.Length,count];
               for(int r=0;r<centres.Length;r++)for(int i=0;i<count;i++)
               {float a=(i+.5f)*Mathf.PI*2/count; rings[r,i]=centres[r]+new Vector3(Mathf.Cos(a)*radii[r].x,0,Mathf.Sin(a)*radii[r].y);}

@@ -83,8 +83,8 @@ public sealed class SynthBladeMonument : MonoBehaviour
         ray.enabled = elapsed < BigFall && !four;
         ray.SetPosition(0, target + Vector3.up * 24f * K); ray.SetPosition(1, target);
         // The cracked, landed and burst flags make each impact fire once, although Update runs
-        // every frame.
-        if (elapsed >= BigFall && !cracked)
+        // every frame. Without the greatsword there is no landing to play.
+        if (elapsed >= BigFall && !cracked && !four)
         {
             cracked = true; Quake(target, 8f, 0.5f); SynthFireball.Impact(target); SynthVisuals.Impact(target);
             SynthDomeBlast.Create(target, 6.75f, 0.45f);

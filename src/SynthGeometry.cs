@@ -137,13 +137,14 @@ namespace SynthSurvivor
                     int a = ring * segments + s, b = ring * segments + (s + 1) % segments, c = a + segments, d = b + segments;
                     t.AddRange(new[] { a, c, d, a, d, b });
                 }
-            // Each cap is a fan with segments − 2 triangles, wound oppositely at the two ends. A
-            // zero-radius ring, as at the bolt tip, gives a zero-area cap.
+            // Each cap is a fan with segments − 2 triangles, wound oppositely at the two ends so
+            // both face outward like the walls. A zero-radius ring, as at the bolt tip, gives a
+            // zero-area cap.
             for (int s = 1; s < segments - 1; s++)
             {
-                t.AddRange(new[] { 0, s + 1, s });
+                t.AddRange(new[] { 0, s, s + 1 });
                 int e = (centers.Length - 1) * segments;
-                t.AddRange(new[] { e, e + s, e + s + 1 });
+                t.AddRange(new[] { e, e + s + 1, e + s });
             }
             return Mesh(parent, name, v.ToArray(), t.ToArray(), material);
         }

@@ -55,6 +55,20 @@ public class ModelAndSkinTests
         Assert.Contains(leere.Synth.modelLocator.modelTransform.GetComponent<CharacterModel>().Overlays, m => m.name == "matEliteVoidOverlay");
     }
 
+    [Fact]
+    public void Every_face_of_a_floating_sword_blade_points_outward_its_end_caps_too()
+    {
+        SynthRun run = Game.Start("SYNTH_PRIMARY");
+        Mesh blade = run.Synth.modelLocator.modelTransform.GetComponentsInChildren<MeshFilter>(true).First(f => f.name == "SilverBlade").sharedMesh;
+        Vector3[] v = blade.vertices; int[] t = blade.triangles;
+        Vector3 middle = v.Aggregate(Vector3.zero, (sum, p) => sum + p) / v.Length;
+        for (int i = 0; i < t.Length; i += 3)
+        {
+            Vector3 a = v[t[i]], b = v[t[i + 1]], c = v[t[i + 2]];
+            Assert.True(Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3f - middle) > 0f, $"triangle {i / 3} faces inward");
+        }
+    }
+
     static void File(params string[] unlocks) => System.IO.File.WriteAllLines(Game.ProfilePath, unlocks);
 
     [Fact]

@@ -47,6 +47,17 @@ public class SpecialVariantTests
     }
 
     [Fact]
+    public void Klingengericht_released_while_surfing_drops_four_swords_and_no_greatsword_landing()
+    {
+        SynthRun run = Game.Start(new[] { "Skills.Synth.Klingengericht", "Skills.Synth.Schwertsurfen" }, 1, false, "SYNTH_SPECIAL", "SYNTH_SURF");
+        run.Do("down skill4; wait 0.3; tap skill3; wait 0.3");
+        Util.SoundsPlayed.Clear();
+        run.Do("up skill4; wait 1.2");
+        Assert.Contains(run.Log, l => l.Contains("= 1120 % of damage (direct, Special"));
+        Assert.DoesNotContain("Play_grandparent_attack1_boulderLarge_impact", Util.SoundsPlayed);
+    }
+
+    [Fact]
     public void Klingengericht_cut_off_before_015_seconds_casts_nothing()
     {
         SynthRun run = Game.Start(All, 1, false, "SYNTH_SPECIAL");
