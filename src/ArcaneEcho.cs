@@ -109,5 +109,8 @@ namespace SynthSurvivor
                 ghost.transform.localScale = Vector3.one * (1f + 0.03f * Mathf.Sin(Time.time * 9f)) * Mathf.Lerp(0.85f, 1f, fade);
             }
         }
+
+        // The ghost's own material goes with it.
+        void OnDestroy() { if (mat) Destroy(mat); }
     }
 }

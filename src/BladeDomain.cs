@@ -44,12 +44,12 @@ namespace SynthSurvivor
             float tickShare = Swords(arsenal) / 5f;
             foreach (var h in HurtBox.readOnlyBullseyesList)
             {
-                // The victim set gives each health component at most one hit per tick.
-                if (!h || !h.healthComponent || !h.healthComponent.alive || h.teamIndex == teamComponent.teamIndex || !victims.Add(h.healthComponent)) continue;
+                if (!h || !h.healthComponent || !h.healthComponent.alive || h.teamIndex == teamComponent.teamIndex) continue;
                 var target = h.transform.position; Vector3 flat = target-centre; flat.y=0f;
                 // Uses a horizontal radius plus a vertical limit of the same size, so the area is
-                // a cylinder, not a sphere.
-                if (flat.magnitude > Radius || Mathf.Abs(target.y-centre.y) > Radius) continue;
+                // a cylinder, not a sphere. The victim set gives each health component in range at
+                // most one hit per tick.
+                if (flat.magnitude > Radius || Mathf.Abs(target.y-centre.y) > Radius || !victims.Add(h.healthComponent)) continue;
                 SynthAirSlash.Create(target, Mathf.Clamp((h.healthComponent.body ? h.healthComponent.body.radius : 1f)*2.4f,1.6f,6f));
                 // Visual slashes play on every machine, and only the server deals damage.
                 if (NetworkServer.active) BladeDancer.Hit(characterBody, h, 1f*tickShare, Proc, DamageSource.Special);

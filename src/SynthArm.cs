@@ -58,8 +58,10 @@ namespace SynthSurvivor
   {
    // At full weight the solved pose is kept as is. At w = 0 the captured pose is restored.
    if(w>=0.999f)return;
-   upper.rotation=Quaternion.Slerp(before[0],upper.rotation,w);lower.rotation=Quaternion.Slerp(before[1],lower.rotation,w);hand.rotation=Quaternion.Slerp(before[2],hand.rotation,w);
-   for(int i=0;i<fingers.Count;i++)fingers[i].Joint.rotation=Quaternion.Slerp(before[3+i],fingers[i].Joint.rotation,w);
+   // The solved pose is read before any bone is set, since a parent's new rotation moves its children.
+   var solved=Capture();
+   upper.rotation=Quaternion.Slerp(before[0],solved[0],w);lower.rotation=Quaternion.Slerp(before[1],solved[1],w);hand.rotation=Quaternion.Slerp(before[2],solved[2],w);
+   for(int i=0;i<fingers.Count;i++)fingers[i].Joint.rotation=Quaternion.Slerp(before[3+i],solved[3+i],w);
   }
   public void Solve(Vector3 grip,Quaternion gripRotation,Vector3 pole,float normalGrip=0)
   {

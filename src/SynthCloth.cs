@@ -82,13 +82,11 @@ namespace SynthSurvivor
             for (int i = 0; i < n; i++) { ch.Bones[i].localPosition = ch.LocalPos[i]; ch.Bones[i].localRotation = ch.LocalRot[i]; }
             if (Wag > .001f && n > 0)
             {
-                wagPhase += Time.deltaTime * (9f + 3f*Wag);
                 ch.Bones[0].rotation = Quaternion.AngleAxis(Mathf.Sin(wagPhase) * 40f * Wag, transform.up)
                                      * Quaternion.AngleAxis(-18f * Wag, transform.right) * ch.Bones[0].rotation;
             }
             if (Droop > .001f && n > 0)
             {
-                droopPhase += Time.deltaTime * 2.4f;
                 ch.Bones[0].rotation = Quaternion.AngleAxis(Mathf.Sin(droopPhase) * FeralTune.TailWag.Value * Droop, transform.up)
                                      * Quaternion.AngleAxis(FeralTune.TailDroop.Value * Droop, transform.right) * ch.Bones[0].rotation;
             }
@@ -102,6 +100,9 @@ namespace SynthSurvivor
             // paused, skips simulation.
             float dt = Mathf.Clamp(Time.deltaTime, 0f, 1f/30f); if (dt <= 0f) return;
             float s = dt * 60f;   // impulse factors are tuned at 60 Hz
+            // The phases advance once a frame and are shared, so every chain swings in step.
+            if (Wag > .001f) wagPhase += Time.deltaTime * (9f + 3f*Wag);
+            if (Droop > .001f) droopPhase += Time.deltaTime * 2.4f;
             foreach (var ch in chains)
             {
                 int n = ch.Bones.Length;

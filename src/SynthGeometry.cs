@@ -163,9 +163,10 @@ namespace SynthSurvivor
             Box(root, "BoltShaft", Vector3.back * 0.15f * scale, new Vector3(0.012f, 0.012f, 0.50f) * scale, Steel, Quaternion.identity);
             // Turning 90° about x maps the loft's +y onto +z, so the point faces forward.
             Transform head = Root(root, "BoltHead", new Vector3(0f, 0f, 0.13f) * scale, Quaternion.Euler(90f, 0f, 0f));
-            Loft(head, "Head", new[] { Vector3.zero, Vector3.up * 0.09f }, new[] { new Vector2(0.035f, 0.012f), Vector2.zero }, 4, Steel, true);
+            Loft(head, "Head", new[] { Vector3.zero, Vector3.up * 0.09f * scale }, new[] { new Vector2(0.035f, 0.012f) * scale, Vector2.zero }, 4, Steel, true);
             float[] rolls = { 0f, 120f, 240f };
-            foreach (float roll in rolls) Box(root, "Fletching", new Vector3(0f, 0.018f, -0.31f) * scale, new Vector3(0.005f, 0.04f, 0.09f) * scale, Cloth, Quaternion.Euler(0f, 0f, roll));
+            // Each vane's offset turns with its roll, so the three stand 120° apart around the shaft.
+            foreach (float roll in rolls) Box(root, "Fletching", Quaternion.Euler(0f, 0f, roll) * new Vector3(0f, 0.018f, -0.31f) * scale, new Vector3(0.005f, 0.04f, 0.09f) * scale, Cloth, Quaternion.Euler(0f, 0f, roll));
             if (emitTrail)
             {
                 TrailRenderer trail = root.gameObject.AddComponent<TrailRenderer>();

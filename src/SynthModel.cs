@@ -13,9 +13,10 @@ namespace SynthSurvivor
     public sealed class SynthModel : MonoBehaviour
     {
         static readonly Dictionary<string, string> Alias = BuildAlias();
-        private float surfWeight, domainWeight, feralWeight;
+        private float surfWeight, domainWeight, feralWeight, feralPhase;
         /// <summary>
-        /// This is static, so every SynthModel in Feral mode adds to the same phase each frame.
+        /// The gait phase of the model being posed: each SynthModel advances its own and sets this
+        /// before posing.
         /// </summary>
         public static float FeralPhase;
         private Vector3 dabFace;
@@ -604,8 +605,9 @@ namespace SynthSurvivor
                 var speed = body && body.characterMotor ? new Vector3(body.characterMotor.velocity.x, 0f, body.characterMotor.velocity.z).magnitude : 0f;
                 // Phase speed grows with horizontal speed. At speed 10 and a gait of 1, it
                 // advances 2.5 + 5.5 = 8 radians per second.
-                FeralPhase += Time.deltaTime * (2.5f + speed * 0.55f) * FeralTune.Gait.Value;
+                feralPhase += Time.deltaTime * (2.5f + speed * 0.55f) * FeralTune.Gait.Value;
             }
+            FeralPhase = feralPhase;
             // The body is posed before the arm targets are solved, because the solve reads the
             // bone positions this leaves.
             var tremor = BodyPose(motion, t, arsenal);

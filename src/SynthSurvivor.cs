@@ -50,6 +50,8 @@ namespace SynthSurvivor {
         public readonly float[] HandDuration = new float[2];
         public int BarrierGrants { get; private set; }
         void Awake() { body = GetComponent<CharacterBody>(); }
+        // A cloak from Cloak() that ran out unused ends its period, so the next cloak counts anew.
+        void FixedUpdate() { if (wasCloaked && !(body && body.HasBuff(RoR2Content.Buffs.Cloak))) wasCloaked = false; }
         /// <summary>
         /// Runs wherever the attack state enters, but only the server strips cloak and grants
         /// barrier. The return value is true whenever cloak was up, on every machine.
@@ -242,13 +244,13 @@ namespace SynthSurvivor {
     }
 
     public sealed class NightBolt : SynthAttack {
-        bool fired; int hand;
+        bool fired, received; int hand;
         public override void OnEnter() {
             base.OnEnter();
             duration = .26f / Mathf.Max(.1f, attackSpeedStat);
             // Shares NextHand with the primary, so night bolts continue the left-right
-            // alternation.
-            hand = control.NextHand++ % 2;
+            // alternation. A hand already received from the network is kept.
+            if (!received) hand = control.NextHand++ % 2;
             control.Animate("Night", duration, hand);
         }
         public override void FixedUpdate() {
@@ -263,7 +265,7 @@ namespace SynthSurvivor {
             base.OnSerialize(writer); writer.Write(hand);
         }
         public override void OnDeserialize(NetworkReader reader) {
-            base.OnDeserialize(reader); hand = reader.ReadInt32();
+            base.OnDeserialize(reader); hand = reader.ReadInt32(); received = true;
             if (control) control.Animate("Night", duration, hand);
         }
     }

@@ -107,6 +107,8 @@ namespace SynthSurvivor
         void Update()
         {
             SynthTint.Use(owner);
+            // A sword whose owner is gone goes too.
+            if (!owner) Destroy(gameObject);
             if (!owner || used) return;
             float t = Time.time - began;
             Vector3 tip = Tip;
@@ -145,14 +147,15 @@ namespace SynthSurvivor
 
         void OnDestroy()
         {
+            SynthSwapSword s;
+            // Removes the entry only if it still points here, because a newer throw may have
+            // replaced it; a gone owner's entry is removed too.
+            if ((object)owner != null && live.TryGetValue(owner, out s) && s == this) live.Remove(owner);
             if (owner)
             {
-                SynthSwapSword s;
-                // Removes the entry only if it still points here, because a newer throw may have
-                // replaced it.
-                if (live.TryGetValue(owner, out s) && s == this) live.Remove(owner);
                 SynthArsenal a = owner.GetComponent<SynthArsenal>();
-                if (a && a.SwapSlot == 2) a.SwapSlot = -1;
+                // A newer sword keeps the slot it set.
+                if (a && a.SwapSlot == 2 && !Of(owner)) a.SwapSlot = -1;
             }
         }
     }
