@@ -26,8 +26,8 @@ namespace SynthSurvivor
         private float armIk;
         private float scale;
         private float sprintW, airW;
-        private Vector3 sr, sl;
-        private Quaternion srr, slr;
+        private Vector3 smoothRight, smoothLeft;
+        private Quaternion smoothRightRot, smoothLeftRot;
         private bool smoothReady;
         public Transform RightCrossbow; public Transform LeftCrossbow;
         public Transform TailLeft; public Transform TailRight;
@@ -144,8 +144,8 @@ namespace SynthSurvivor
                 foreach (var rend in arrow.GetComponentsInChildren<Renderer>(true)) DestroyImmediate(rend);
                 arrow.gameObject.SetActive(false);
             }
-            var model2 = model.gameObject.AddComponent<SynthModel>();
-            model2.characterModel = itemModel;
+            var synthModel = model.gameObject.AddComponent<SynthModel>();
+            synthModel.characterModel = itemModel;
             SynthBodyAsset.Build(model);
             SynthVisuals.Build(model);
             // Torso displays set more than 0.04 behind their bone are pushed 0.1 further back. For
@@ -168,11 +168,11 @@ namespace SynthSurvivor
             coat.Roots = SynthBodyAsset.CoatRoots.ToArray();
             coat.Colliders = new[] { "thigh.l", "calf.l", "calf.l", "foot.l", "thigh.r", "calf.r", "calf.r", "foot.r" };
             coat.TipLength = 0.25f;
-            model2.RightCrossbow = SynthVisuals.Palm(Find(model, "hand.r"), "SynthCrossbowRight");
-            model2.LeftCrossbow = SynthVisuals.Palm(Find(model, "hand.l"), "SynthCrossbowLeft");
-            foreach (var weapon in new[] { model2.RightCrossbow, model2.LeftCrossbow }) weapon.localScale = Vector3.one * 0.8f;
-            AlignEquipment(model, model2.RightCrossbow, ".r", true);
-            AlignEquipment(model, model2.LeftCrossbow, ".l", true);
+            synthModel.RightCrossbow = SynthVisuals.Palm(Find(model, "hand.r"), "SynthCrossbowRight");
+            synthModel.LeftCrossbow = SynthVisuals.Palm(Find(model, "hand.l"), "SynthCrossbowLeft");
+            foreach (var weapon in new[] { synthModel.RightCrossbow, synthModel.LeftCrossbow }) weapon.localScale = Vector3.one * 0.8f;
+            AlignEquipment(model, synthModel.RightCrossbow, ".r", true);
+            AlignEquipment(model, synthModel.LeftCrossbow, ".l", true);
             var infos = new List<CharacterModel.RendererInfo>();
             // This is gathered after all added visuals exist, so their renderers are included.
             // Particle and hidden renderers are left out.
@@ -330,7 +330,7 @@ namespace SynthSurvivor
             surfWeight = Mathf.MoveTowards(surfWeight, a && a.Surfing && motion != "Domain" ? 1 : 0, Time.deltaTime * 5f);
             var domain = a && a.Domain;
             domainWeight = Mathf.MoveTowards(domainWeight, domain ? 1 : 0, Time.deltaTime * 8f);
-            var tremor = 0f;
+            var surfYaw = 0f;
             var root = Find(transform, "base");
             if (surfWeight > 0f)
             {
@@ -352,7 +352,7 @@ namespace SynthSurvivor
                     Turn(Find(transform, "foot" + side), Quaternion.Euler(-16f * f, sign * -20f * f, 0f), level);
                 }
                 // Full surf yields a 24° yaw. Late applies it to both hands after smoothing.
-                tremor += 24f * f;
+                surfYaw += 24f * f;
             }
             feralWeight = Mathf.MoveTowards(feralWeight, a && a.Feral ? 1 : 0, Time.deltaTime * 6f);
             if (feralWeight > 0f)
@@ -389,7 +389,7 @@ namespace SynthSurvivor
                 Turn(Find(transform, "chest"), Quaternion.Euler(5f * x, 0f, 0f), transform.rotation);
                 Turn(Find(transform, "head"), Quaternion.Euler(16f * x, 0f, 0f), transform.rotation);
             }
-            return tremor;
+            return surfYaw;
         }
         Transform[] spine;
         Quaternion[] spineBind;
@@ -445,11 +445,11 @@ namespace SynthSurvivor
                 var phase = FeralPhase + (side > 0 ? 0f : Mathf.PI);
                 var swing = Mathf.Cos(phase);
                 var bounce = Mathf.Max(0f, -Mathf.Sin(phase));
-                var laterHeight = 0.06f + FeralTune.ArmHeight.Value;
+                var handHeight = 0.06f + FeralTune.ArmHeight.Value;
                 // The drop is at least 0.1 and at most 98% of arm length, so the hand stays within
                 // reach. For example, len 0.6, shoulder 1.5 and height 0.1 give min(0.588, 1.4) =
                 // 0.588.
-                var drop = Mathf.Min(len * 0.98f, Mathf.Max(0.1f, shoulder.y - laterHeight));
+                var drop = Mathf.Min(len * 0.98f, Mathf.Max(0.1f, shoulder.y - handHeight));
                 var target = new Vector3(shoulder.x * FeralTune.ArmSpread.Value, shoulder.y - drop + bounce * len * 0.35f, shoulder.z + 0.12f + swing * len * FeralTune.ArmReach.Value);
                 // Wrist pitch swings between 30° and 90° with the arm.
                 var pitch = 60f + 30f * swing;
@@ -610,7 +610,7 @@ namespace SynthSurvivor
             FeralPhase = feralPhase;
             // The body is posed before the arm targets are solved, because the solve reads the
             // bone positions this leaves.
-            var tremor = BodyPose(motion, t, arsenal);
+            var surfYaw = BodyPose(motion, t, arsenal);
             var rightTarget = SynthAnimations.Rest(1, false);
             var leftTarget = SynthAnimations.Rest(-1, false);
             var rot = SynthAnimations.RestRotation(1);
@@ -636,17 +636,17 @@ namespace SynthSurvivor
             rightTarget *= scale; leftTarget *= scale;
             // On the first frame the smoothed state snaps to the targets, so the hands do not
             // sweep in from the origin.
-            if (!smoothReady) { sr = rightTarget; sl = leftTarget; srr = rot; slr = lrot; smoothReady = true; }
+            if (!smoothReady) { smoothRight = rightTarget; smoothLeft = leftTarget; smoothRightRot = rot; smoothLeftRot = lrot; smoothReady = true; }
             // The blend factor depends on frame time, so smoothing speed does not change with
             // frame rate. At 60 fps, 1 − e^(−28·0.0167) ≈ 0.37 of the remaining gap is closed each
             // frame.
             var blend = 1f - Mathf.Exp(-28f * Time.deltaTime);
-            sr = Vector3.Lerp(sr, rightTarget, blend); sl = Vector3.Lerp(sl, leftTarget, blend);
-            srr = Quaternion.Slerp(srr, rot, blend); slr = Quaternion.Slerp(slr, lrot, blend);
-            rightTarget = sr; leftTarget = sl; rot = srr; lrot = slr;
-            // Tremor is applied after smoothing, so the surf yaw reaches the hands without the
+            smoothRight = Vector3.Lerp(smoothRight, rightTarget, blend); smoothLeft = Vector3.Lerp(smoothLeft, leftTarget, blend);
+            smoothRightRot = Quaternion.Slerp(smoothRightRot, rot, blend); smoothLeftRot = Quaternion.Slerp(smoothLeftRot, lrot, blend);
+            rightTarget = smoothRight; leftTarget = smoothLeft; rot = smoothRightRot; lrot = smoothLeftRot;
+            // The surf yaw is applied after smoothing, so it reaches the hands without the
             // lag.
-            if (tremor != 0f) { var drift = Quaternion.Euler(0f, tremor, 0f); rightTarget = drift * rightTarget; leftTarget = drift * leftTarget; rot = drift * rot; lrot = drift * lrot; }
+            if (surfYaw != 0f) { var drift = Quaternion.Euler(0f, surfYaw, 0f); rightTarget = drift * rightTarget; leftTarget = drift * leftTarget; rot = drift * rot; lrot = drift * lrot; }
             if (motion == "SixSeven")
             {
                 var wave = Mathf.Sin(Time.time * Mathf.PI * 2f * 2.1f);
@@ -672,8 +672,8 @@ namespace SynthSurvivor
             if (motion == "Dab")
             {
                 var head = Find(transform, "head");
-                var hand = Find(transform, "lower_arm.l");
-                if (head && hand)
+                var forearm = Find(transform, "lower_arm.l");
+                if (head && forearm)
                 {
                     // Head-local forward is captured on the first Dab and reused on every later
                     // one.
@@ -682,7 +682,7 @@ namespace SynthSurvivor
                     // example, t = 0.06 gives 0.5 and t = 0.5 gives 1.
                     var amount = Mathf.Clamp01(Mathf.Min(t / 0.12f, (1f - t) / 0.15f));
                     var fore = head.TransformDirection(dabFace);
-                    var toward = (hand.position + transform.forward * 0.04f * transform.lossyScale.y - head.position).normalized;
+                    var toward = (forearm.position + transform.forward * 0.04f * transform.lossyScale.y - head.position).normalized;
                     head.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(fore, toward), amount) * head.rotation;
                 }
             }

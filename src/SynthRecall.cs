@@ -164,7 +164,7 @@ namespace SynthSurvivor
         /// Flight time is distance / 120, clamped to 0.15..0.55 s. For example, 30 m takes 0.25 s,
         /// and 100 m gives 0.83 s, which is clamped to 0.55 s.
         /// </summary>
-        public static void Create(Vector3 from, Vector3 to) { GameObject marker = new GameObject("SynthReturningShadow"); SynthGeometry.Bolt(marker.transform, false, true); marker.transform.localScale = Vector3.one * 0.7f; SynthReturningBolt code = marker.AddComponent<SynthReturningBolt>(); code.start = from; code.end = to; code.began = Time.time; code.length = Mathf.Clamp(Vector3.Distance(from, to) / 120f, 0.15f, 0.55f); marker.transform.position = from; if ((to - from).sqrMagnitude > 0.001f) marker.transform.rotation = Quaternion.LookRotation(to - from); SynthTint.Apply(marker); }
+        public static void Create(Vector3 from, Vector3 to) { GameObject marker = new GameObject("SynthReturningShadow"); SynthGeometry.Bolt(marker.transform, false, true); marker.transform.localScale = Vector3.one * 0.7f; SynthReturningBolt bolt = marker.AddComponent<SynthReturningBolt>(); bolt.start = from; bolt.end = to; bolt.began = Time.time; bolt.length = Mathf.Clamp(Vector3.Distance(from, to) / 120f, 0.15f, 0.55f); marker.transform.position = from; if ((to - from).sqrMagnitude > 0.001f) marker.transform.rotation = Quaternion.LookRotation(to - from); SynthTint.Apply(marker); }
         /// <summary>
         /// Lerp clamps f at 1, so the bolt rests at the end point for the frame it is destroyed.
         /// </summary>

@@ -62,26 +62,26 @@ namespace SynthSurvivor
             s.from = owner.corePosition + Vector3.up * 0.3f;
             s.dir = ray.direction;
             // Fly in a straight line until something gets in its way, then land there.
-            float getIn = SynthSwapSword.Range;
+            float nearest = SynthSwapSword.Range;
             Vector3 to = ray.origin + ray.direction * SynthSwapSword.Range;
             // RaycastAll returns hits in no order, so the loop keeps the nearest valid hit by
-            // shrinking getIn. Triggers are included so hurtboxes are found.
-            RaycastHit[] sees = Physics.RaycastAll(ray.origin, ray.direction, SynthSwapSword.Range, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
-            for (int i = 0; i < sees.Length; i++)
+            // shrinking nearest. Triggers are included so hurtboxes are found.
+            RaycastHit[] hits = Physics.RaycastAll(ray.origin, ray.direction, SynthSwapSword.Range, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
+            for (int i = 0; i < hits.Length; i++)
             {
-                RaycastHit h = sees[i];
+                RaycastHit h = hits[i];
                 // Skips the thrower's own colliders.
-                if (h.distance >= getIn || h.collider.transform.IsChildOf(owner.transform)) continue;
+                if (h.distance >= nearest || h.collider.transform.IsChildOf(owner.transform)) continue;
                 HurtBox hb = h.collider.GetComponent<HurtBox>();
                 if (hb)
                 {
                     // Hurtboxes without health, the owner's own, and allies do not stop the sword.
                     if (!hb.healthComponent || hb.healthComponent == owner.healthComponent || hb.teamIndex == owner.teamComponent.teamIndex) continue;
-                    getIn = h.distance; to = h.point; s.hurt = hb;
+                    nearest = h.distance; to = h.point; s.hurt = hb;
                 }
                 else if (!h.collider.isTrigger)
                 {
-                    getIn = h.distance; to = h.point; s.hurt = null;
+                    nearest = h.distance; to = h.point; s.hurt = null;
                 }
             }
             // Stores the hit in the target's local space so the sword rides along with a moving

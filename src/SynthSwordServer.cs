@@ -25,9 +25,9 @@ namespace SynthSurvivor
         /// </summary>
         private void Tick()
         {
-            CharacterBody user = serverAchievementTracker.networkUser.GetCurrentBody();
-            if (!user || !Run.instance) return;
-            SynthArsenal arsenal = user.GetComponent<SynthArsenal>();
+            CharacterBody body = serverAchievementTracker.networkUser.GetCurrentBody();
+            if (!body || !Run.instance) return;
+            SynthArsenal arsenal = body.GetComponent<SynthArsenal>();
             if (arsenal && arsenal.DirectHits >= 200) Grant();
         }
     }

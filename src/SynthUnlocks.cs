@@ -124,10 +124,10 @@ namespace SynthSurvivor
   {
    if(!Valid(r))return;int id=r.victimBody.GetInstanceID();float expiry;
    // A killing Disengage hit counts even when no window was recorded.
-   bool attracted=Disengage(r)||(targets.TryGetValue(id,out expiry)&&expiry>=Time.time);
+   bool disengaged=Disengage(r)||(targets.TryGetValue(id,out expiry)&&expiry>=Time.time);
    // The entry is removed on every valid death so a reused instance id cannot inherit the window.
    targets.Remove(id);
-   if(attracted&&++kills>=15){granted=true;Grant();}
+   if(disengaged&&++kills>=15){granted=true;Grant();}
   }
  }
  public sealed class SynthTeleporterAchievement:BaseServerAchievement
