@@ -15,7 +15,7 @@ public sealed class SynthFeralServer : BaseServerAchievement
     /// </summary>
     private float distance;
     private Vector3 last;
-    private bool has;
+    private bool hasLast;
     private bool granted;
 
     public override void OnInstall()
@@ -35,7 +35,7 @@ public sealed class SynthFeralServer : BaseServerAchievement
     private void Reset(Run run)
     {
         distance = 0f;
-        has = false;
+        hasLast = false;
     }
 
     private void Tick()
@@ -43,12 +43,12 @@ public sealed class SynthFeralServer : BaseServerAchievement
         // After a grant nothing is tracked again until the achievement is reinstalled.
         if (granted || !Run.instance) return;
         var body = GetCurrentBody();
-        // Clearing has means the first position after a respawn or body swap only seeds last and
+        // Clearing hasLast means the first position after a respawn or body swap only seeds last and
         // adds no distance.
-        if (!body || !Plugin.IsSynth(body)) { has = false; return; }
+        if (!body || !Plugin.IsSynth(body)) { hasLast = false; return; }
         var p = body.footPosition;
         // Steps of 5 m or more in one tick are teleports and do not count.
-        if (has)
+        if (hasLast)
         {
             var d = Vector3.Distance(p, last);
             // A 4 m step adds 4 m, but a 6 m step adds nothing; last still moves, so the jump is
@@ -56,7 +56,7 @@ public sealed class SynthFeralServer : BaseServerAchievement
             if (d < 5f) distance += d;
         }
         last = p;
-        has = true;
+        hasLast = true;
         if (distance >= 5000f) { granted = true; Grant(); }
     }
 }

@@ -7,7 +7,7 @@ namespace SynthSurvivor {
   /// Its slope is zero at both ends, so chained phases join without jumps. Ease(0.5)=0.5.
   /// </summary>
   public static float Ease(float t){t=Mathf.Clamp01(t);return t*t*t*(t*(t*6-15)+10);}
-  public static Vector3 Rest(int side,bool fps){return fps?new Vector3(side*0.34f,-0.2f,0.55f):new Vector3(side*0.27f,1.075f,ImpaleFire);}
+  public static Vector3 Rest(int side,bool fps){return fps?new Vector3(side*0.34f,-0.2f,0.55f):new Vector3(side*0.27f,1.075f,0.38f);}
   public static Quaternion RestRotation(int side){return Quaternion.Euler(2,-side,0);}
   /// <summary>
   /// Zero until phase reaches fire, then one half-sine over the rest of the phase. With fire=0.6
@@ -22,13 +22,13 @@ namespace SynthSurvivor {
    // The hand starts from the zero-swing Carry pose and reaches out during 0..0.38. A quadratic
    // Bezier then runs natural→reach→grip during 0.44..0.61, and the hand returns to carry during
    // 0.78..1.
-   if(motion=="Shot"){int s=hand==0?1:-1;Vector3 c;Quaternion rot;Carry(s,0,0,0,out c,out rot);if(hand==0)rr=rot;else lr=rot;Vector3 naturalPosition=new Vector3(s*0.44f,1.47f,-0.24f),reach=new Vector3(s*0.48f,1.55f,0.42f),grip=new Vector3(s*0.08f,1.47f,0.8f);float reachPhase=Ease(t/ImpaleFire),gripPhase=Ease((t-0.44f)/0.17f),release=Ease((t-0.78f)/0.22f);Vector3 pos=Vector3.Lerp(c,naturalPosition,reachPhase);if(gripPhase>0){float u=gripPhase,v=1-gripPhase;pos=v*v*naturalPosition+2*u*v*reach+u*u*grip;}pos=Vector3.Lerp(pos,c,release);Quaternion aim=Quaternion.Slerp(Quaternion.Euler(-30*reachPhase,s*55*reachPhase,-s*35*reachPhase),Quaternion.Euler(-85,-s*12,0),gripPhase);if(hand==0){r=pos;rr=Quaternion.Slerp(Quaternion.Slerp(rr,aim,Mathf.Max(reachPhase,gripPhase)),rr,release);}else{l=pos;lr=Quaternion.Slerp(Quaternion.Slerp(lr,aim,Mathf.Max(reachPhase,gripPhase)),lr,release);}}
+   if(motion=="Shot"){int s=hand==0?1:-1;Vector3 c;Quaternion rot;Carry(s,0,0,0,out c,out rot);if(hand==0)rr=rot;else lr=rot;Vector3 naturalPosition=new Vector3(s*0.44f,1.47f,-0.24f),reach=new Vector3(s*0.48f,1.55f,0.42f),grip=new Vector3(s*0.08f,1.47f,0.8f);float reachPhase=Ease(t/0.38f),gripPhase=Ease((t-0.44f)/0.17f),release=Ease((t-0.78f)/0.22f);Vector3 pos=Vector3.Lerp(c,naturalPosition,reachPhase);if(gripPhase>0){float u=gripPhase,v=1-gripPhase;pos=v*v*naturalPosition+2*u*v*reach+u*u*grip;}pos=Vector3.Lerp(pos,c,release);Quaternion aim=Quaternion.Slerp(Quaternion.Euler(-30*reachPhase,s*55*reachPhase,-s*35*reachPhase),Quaternion.Euler(-85,-s*12,0),gripPhase);if(hand==0){r=pos;rr=Quaternion.Slerp(Quaternion.Slerp(rr,aim,Mathf.Max(reachPhase,gripPhase)),rr,release);}else{l=pos;lr=Quaternion.Slerp(Quaternion.Slerp(lr,aim,Mathf.Max(reachPhase,gripPhase)),lr,release);}}
    // Reach runs 0..0.32, the cut 0.32..0.58, the return 0.62..1. The path snaps to the Bezier once
    // pass>0 without a jump, because reach is already 1 there and the curve starts at rest.
    if(motion=="SlashL"||motion=="SlashR"){int side=motion=="SlashL"?-1:1;float reach=Ease(t/.32f),pass=Ease(Mathf.Clamp01((t-.32f)/.26f)),release=Ease(Mathf.Clamp01((t-.62f)/.38f));Vector3 rest=fps?new Vector3(side*.3f,-.1f,.4f):new Vector3(side*.38f,1.5f,.16f),across=fps?new Vector3(-side*.3f,-.3f,.62f):new Vector3(-side*.42f,1.16f,.52f),apex=fps?new Vector3(0,-.16f,.72f):new Vector3(0,1.32f,.64f);Vector3 trace=(1-pass)*(1-pass)*rest+2*pass*(1-pass)*apex+pass*pass*across;Quaternion cut=Quaternion.Slerp(Quaternion.Euler(-25,side*45,-side*70),Quaternion.Euler(35,-side*45,-side*80),pass);if(side>0){Vector3 op=r;Quaternion orr=rr;r=Vector3.Lerp(Vector3.Lerp(op,rest,reach),trace,pass>0?1:0);r=Vector3.Lerp(r,op,release);rr=Quaternion.Slerp(Quaternion.Slerp(orr,cut,reach),orr,release);}else{Vector3 op=l;Quaternion orr=lr;l=Vector3.Lerp(Vector3.Lerp(op,rest,reach),trace,pass>0?1:0);l=Vector3.Lerp(l,op,release);lr=Quaternion.Slerp(Quaternion.Slerp(orr,cut,reach),orr,release);}}
    // Driven by FeralPhase rather than t. The left hand is offset by π, so the hands alternate, and
    // lift is nonzero only in the half-cycle where sin is negative.
-   if(motion=="Feral"){float weave=SynthModel.FeralPhase;for(int s=-1;s<=1;s+=2){float q=weave+(s>0?0:Mathf.PI),s2=Mathf.Cos(q),lift=Mathf.Max(0,-Mathf.Sin(q));Vector3 wp=fps?new Vector3(s*.21f,-.44f+lift*.1f,.5f+s2*.16f):new Vector3(s*.19f,.14f+lift*.26f,.42f+s2*.36f);Quaternion wr=Quaternion.Euler(55+25*s2,0,-s*8);if(s>0){r=wp;rr=wr;}else{l=wp;lr=wr;}}}
+   if(motion=="Feral"){float weave=SynthModel.FeralPhase;for(int s=-1;s<=1;s+=2){float q=weave+(s>0?0:Mathf.PI),swing=Mathf.Cos(q),lift=Mathf.Max(0,-Mathf.Sin(q));Vector3 wp=fps?new Vector3(s*.21f,-.44f+lift*.1f,.5f+swing*.16f):new Vector3(s*.19f,.14f+lift*.26f,.42f+swing*.36f);Quaternion wr=Quaternion.Euler(55+25*swing,0,-s*8);if(s>0){r=wp;rr=wr;}else{l=wp;lr=wr;}}}
   if(motion=="BladeCast"||motion=="BladeRecall"){float lift=Mathf.Sin(t*Mathf.PI);bool recall=motion=="BladeRecall";r+=new Vector3(recall?-.1f:.08f,.16f,recall?-.16f:.2f)*lift;l+=new Vector3(recall?.1f:-.08f,.16f,recall?-.16f:.2f)*lift;rr=rr*Quaternion.Euler(-35*lift,30*lift,-15*lift);lr=lr*Quaternion.Euler(-35*lift,-30*lift,15*lift);}
   if(motion=="StarAim"){float h=Ease(t/.08f);r+=new Vector3(-.09f,.23f,.1f)*h;l+=new Vector3(.09f,.23f,.1f)*h;rr=rr*Quaternion.Euler(-50*h,-12*h,-12*h);lr=lr*Quaternion.Euler(-50*h,12*h,12*h);}
   if(motion=="StarRelease"){float w=Mathf.Sin(t*Mathf.PI);r+=new Vector3(-.08f,.26f*(1-t),.22f)*w;l+=new Vector3(.08f,.26f*(1-t),.22f)*w;rr=rr*Quaternion.Euler(-55*w,0,0);lr=lr*Quaternion.Euler(-55*w,0,0);}
@@ -45,7 +45,7 @@ namespace SynthSurvivor {
    float rightKick=0,leftKick=0;
  // With a live controller, each hand's own timing window drives its recoil, whatever the motion.
  // Ages outside the window are skipped.
- if((bool)control&&recoil){for(int i=0;i<2;i++){float age=Time.time-control.HandStart[i],duration=control.HandDuration[i];if(age<0||duration<=0||age>=duration)continue;float pulse=ShotPulse(age/duration,PrimaryFire);if(i==0)rightKick=pulse;else leftKick=pulse;}}
+ if(control&&recoil){for(int i=0;i<2;i++){float age=Time.time-control.HandStart[i],duration=control.HandDuration[i];if(age<0||duration<=0||age>=duration)continue;float pulse=ShotPulse(age/duration,PrimaryFire);if(i==0)rightKick=pulse;else leftKick=pulse;}}
  else if(motion=="Shot"&&recoil){if(hand==0)rightKick=ShotPulse(t,PrimaryFire);else leftKick=ShotPulse(t,PrimaryFire);}
    // Volley overwrites both kicks, replacing the controller's values.
    if(motion=="Volley"){float a=Ease(Mathf.Min(t/VolleyFire,(1-t)/.25f));r+=new Vector3(-.025f,.025f,.035f)*a;l+=new Vector3(.025f,.025f,.035f)*a;if(recoil)rightKick=leftKick=ShotPulse(t,VolleyFire)*1.7f;}

@@ -198,14 +198,14 @@ namespace SynthSurvivor {
             Ray aim = Plugin.Aim(body);
             // The fallback is the point 60 units along the aim ray when nothing is hit.
             Vector3 point = aim.GetPoint(60f);
-            float hit = 60f;
+            float nearest = 60f;
             // RaycastAll returns hits in no guaranteed order, so the nearest one is tracked by
             // hand. The caster's own colliders and hurtboxes are skipped.
             foreach (RaycastHit h in Physics.RaycastAll(aim, 60f, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
-                if (h.collider.transform.IsChildOf(body.transform) || h.distance >= hit) continue;
+                if (h.collider.transform.IsChildOf(body.transform) || h.distance >= nearest) continue;
                 HurtBox box = h.collider.GetComponent<HurtBox>();
                 if (box && box.healthComponent == body.healthComponent) continue;
-                hit = h.distance; point = h.point;
+                nearest = h.distance; point = h.point;
             }
             return point;
         }
@@ -230,7 +230,7 @@ namespace SynthSurvivor {
                 ProjectileManager.instance.FireProjectile(new FireProjectileInfo {
                     projectilePrefab = EchoBy[SynthTint.Of(Body)], owner = gameObject, position = spot + dir * .4f,
                     rotation = Util.QuaternionSafeLookRotation(dir),
-                    damage = Body.damage * SynthFireball.Damage * .75f,
+                    damage = Body.damage * SynthFireball.Damage * ArcaneEchoCast.BoltShare,
                     crit = Util.CheckRoll(Body.crit, Body.master),
                     damageTypeOverride = new DamageTypeCombo { damageSource = DamageSource.Utility, damageType = DamageType.Generic }
                 });

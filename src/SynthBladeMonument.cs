@@ -51,7 +51,7 @@ public sealed class SynthBladeMonument : MonoBehaviour
             Vector3 spoke = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             // Footprint is 0.35 * K = 0.525 back along the spoke and 0.7 * K = 1.05 below the
             // point.
-            Vector3 footprint = point - spoke * BigFall * K - Vector3.up * 0.7f * K;
+            Vector3 footprint = point - spoke * 0.35f * K - Vector3.up * 0.7f * K;
             Vector3 fall = (-spoke * 0.75f + Vector3.down).normalized;
             // Each sword stops 5.5 * K = 8.25 short of the footprint along its fall line, after
             // travelling 10 * K = 15.
@@ -136,20 +136,16 @@ public sealed class SynthBladeMonument : MonoBehaviour
         for (int crack = 0; crack < count; crack++)
         {
             LineRenderer line = new GameObject("GroundCrack" + crack).AddComponent<LineRenderer>();
-            line.transform.SetParent(transform, false); line.useWorldSpace = true; line.positionCount = 4; line.startWidth = SmallFlight; line.endWidth = 0.015f; line.sharedMaterial = SynthVisuals.Glow;
+            line.transform.SetParent(transform, false); line.useWorldSpace = true; line.positionCount = 4; line.startWidth = 0.13f; line.endWidth = 0.015f; line.sharedMaterial = SynthVisuals.Glow;
             float angle = crack * Mathf.PI * 2f / count + UnityEngine.Random.Range(-0.1f, 0.1f);
             for (int point = 0; point < 4; point++)
             {
                 float length = point * step;
                 float side = angle + (point % 2 == 0 ? 0.06f : -0.06f);
                 Vector3 local = target + new Vector3(Mathf.Cos(side) * length, 0.075f, Mathf.Sin(side) * length);
-                Vector3 bracePoint = local + Vector3.up * 5f;
-                Vector3 braceDir = Vector3.down;
-                float braceLength = 12f;
-                RaycastHit braceHit;
-                LayerIndex braceMask = LayerIndex.world;
-                if (Physics.Raycast(bracePoint, braceDir, out braceHit, braceLength, (int)braceMask.mask, QueryTriggerInteraction.Ignore))
-                    local = braceHit.point + Vector3.up * 0.075f;
+                RaycastHit hit;
+                if (Physics.Raycast(local + Vector3.up * 5f, Vector3.down, out hit, 12f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                    local = hit.point + Vector3.up * 0.075f;
                 line.SetPosition(point, local);
             }
         }

@@ -166,8 +166,8 @@ namespace SynthSurvivor
                     {
                         // This value is in seconds: the stored pass length divided by `PassSpeed`,
                         // plus a 0.12-second pause before the next pass.
-                        float orbitAngle = (passTo - passFrom).magnitude / PassSpeed;
-                        if (now - stateStart > orbitAngle + 0.12f) BeginPass();
+                        float passTime = (passTo - passFrom).magnitude / PassSpeed;
+                        if (now - stateStart > passTime + 0.12f) BeginPass();
                     }
                 }
             }

@@ -135,12 +135,12 @@ namespace SynthSurvivor
         public static void Create(CharacterBody owner, CharacterBody target, int slot)
         {
             GameObject root = new GameObject("SynthCounterSword");
-            SynthCounterSword beam = root.AddComponent<SynthCounterSword>();
-            beam.owner = owner;
-            beam.target = target;
-            beam.began = Time.time;
+            SynthCounterSword sword = root.AddComponent<SynthCounterSword>();
+            sword.owner = owner;
+            sword.target = target;
+            sword.began = Time.time;
             root.transform.position = SynthVisuals.SlotPosition(owner, slot, owner.corePosition) + Vector3.up * .3f;
-            beam.blade = SynthFx.TrailSword(root.transform, "Counter", root.transform.position, 1.2f, .22f);
+            sword.blade = SynthFx.TrailSword(root.transform, "Counter", root.transform.position, 1.2f, .22f);
             SynthTint.Apply(root);
         }
 
@@ -256,13 +256,13 @@ namespace SynthSurvivor
                     // A distance of 0 means the collider overlapped at the start and carries no
                     // usable point.
                     if (hit.distance >= best || hit.distance <= 0f) continue;
-                    HurtBox body = hit.collider.GetComponent<HurtBox>();
-                    if (body)
+                    HurtBox box = hit.collider.GetComponent<HurtBox>();
+                    if (box)
                     {
                         // The caster's own and allied hurtboxes are skipped.
-                        if (!body.healthComponent || body.healthComponent == owner.healthComponent
-                            || body.teamIndex == owner.teamComponent.teamIndex) continue;
-                        best = hit.distance; to = hit.point; target = body;
+                        if (!box.healthComponent || box.healthComponent == owner.healthComponent
+                            || box.teamIndex == owner.teamComponent.teamIndex) continue;
+                        best = hit.distance; to = hit.point; target = box;
                     }
                     else if (((1 << hit.collider.gameObject.layer) & LayerIndex.world.mask.value) != 0 && !hit.collider.isTrigger)
                     {
@@ -317,7 +317,7 @@ namespace SynthSurvivor
                         blade.Stuck = true;
                         SynthVisuals.Impact(Where(blade));
                         Util.PlaySound("Play_merc_sword_impact", gameObject);
-                        if (blade.Hurt) BladeDancer.Hit(owner, blade.Hurt, 1f, .5f, DamageSource.Secondary);
+                        if (blade.Hurt) BladeDancer.Hit(owner, blade.Hurt, Contact, .5f, DamageSource.Secondary);
                     }
                     continue;
                 }
@@ -336,7 +336,7 @@ namespace SynthSurvivor
                 if (age >= blade.Arrive + Fuse)
                 {
                     blade.Exploded = true;
-                    SynthAirSlash.Create(point, Coefficient * size);
+                    SynthAirSlash.Create(point, 2.2f * size);
                     SynthMagicFx.Flames(transform, point, .9f, 25f, .6f).Stop(false, ParticleSystemStopBehavior.StopEmitting);
                     SynthFx.Area(owner, point, Blast, Coefficient, .8f, DamageSource.Secondary, x =>
                     {
