@@ -33,9 +33,9 @@ namespace SynthSurvivor
             float shoulders = (tailor.Point(tailor.Bone("upper_arm.r")).y + tailor.Point(tailor.Bone("upper_arm.l")).y) * .5f;
 
             // Body, legs and arms are loft tubes around living bone positions.
-            float chestMass = low.y + .025f, chestZ = low.z + .025f;
+            float waistY = low.y + .025f, chestZ = low.z + .025f;
             tailor.Loft(new[] {
-                new Vector3(low.x, chestMass-.070f, chestZ), new Vector3(low.x, chestMass+.100f, chestZ),
+                new Vector3(low.x, waistY-.070f, chestZ), new Vector3(low.x, waistY+.100f, chestZ),
                 new Vector3(high.x, shoulders-.130f, chestZ), new Vector3(high.x, shoulders-.025f, chestZ), new Vector3(high.x, skull.y-.160f, chestZ)
             }, new[] { new Vector2(.145f,.107f), new Vector2(.147f,.115f), new Vector2(.211f,.124f), new Vector2(.222f,.106f), new Vector2(.085f, .073f) },
                new[] { tailor.W(pelvis), tailor.W(pelvis, chest, .5f), tailor.W(chest), tailor.W(chest), tailor.W(chest) }, 10, Vest);
@@ -44,12 +44,12 @@ namespace SynthSurvivor
 
             foreach (int side in new[] { -1, 1 })
             {
-                string tn = side == 1 ? ".r" : ".l";
-                int thighB = tailor.Bone("thigh"+tn), calfB = tailor.Bone("calf"+tn), footB = tailor.Bone("foot"+tn);
-                int upper = tailor.Bone("upper_arm"+tn), fore = tailor.Bone("lower_arm"+tn), hand = tailor.Bone("hand"+tn);
-                var kneeHigh = tailor.Point(thighB); var knee = tailor.Point(calfB); var heel = tailor.Point(footB);
+                string suffix = side == 1 ? ".r" : ".l";
+                int thighB = tailor.Bone("thigh"+suffix), calfB = tailor.Bone("calf"+suffix), footB = tailor.Bone("foot"+suffix);
+                int upper = tailor.Bone("upper_arm"+suffix), fore = tailor.Bone("lower_arm"+suffix), hand = tailor.Bone("hand"+suffix);
+                var thigh = tailor.Point(thighB); var knee = tailor.Point(calfB); var heel = tailor.Point(footB);
                 var shoulder = tailor.Point(upper); var elbow = tailor.Point(fore); var wrist = tailor.Point(hand);
-                tailor.Tube(kneeHigh, knee, new Vector2(.118f,.105f), new Vector2(.086f,.079f), thighB, calfB, Vest);
+                tailor.Tube(thigh, knee, new Vector2(.118f,.105f), new Vector2(.086f,.079f), thighB, calfB, Vest);
                 tailor.Tube(knee, heel, new Vector2(.085f,.078f), new Vector2(.057f,.055f), calfB, footB, SynthGeometry.Dark);
                 tailor.Tube(shoulder, elbow, new Vector2(.107f,.098f), new Vector2(.074f,.071f), upper, fore, SynthGeometry.Cloth);
                 tailor.Tube(elbow, wrist, new Vector2(.060f,.058f), new Vector2(.036f,.035f), fore, hand, Vest);
@@ -101,7 +101,7 @@ namespace SynthSurvivor
 
                 // Travel wraps: fixed to the chest, free cloth sweeping outward and backward.
                 tailor.Quad(new Vector3(high.x+side*.105f,shoulders-.012f,chestZ+.085f), new Vector3(high.x+side*.205f,shoulders-.045f,chestZ+.100f),
-                    new Vector3(low.x+side*.163f,chestMass-.025f,chestZ+.130f), new Vector3(low.x+side*.102f,chestMass+.030f,chestZ+.132f),
+                    new Vector3(low.x+side*.163f,waistY-.025f,chestZ+.130f), new Vector3(low.x+side*.102f,waistY+.030f,chestZ+.132f),
                     tailor.W(chest), tailor.W(pelvis), SynthGeometry.Cloth, both:true);
                 tailor.Quad(new Vector3(high.x+side*.055f,shoulders+.040f,chestZ-.055f), new Vector3(high.x+side*.260f,shoulders-.015f,chestZ-.070f),
                     new Vector3(high.x+side*.235f,shoulders-.190f,chestZ-.145f), new Vector3(high.x,shoulders-.235f,chestZ-.165f),
@@ -115,17 +115,17 @@ namespace SynthSurvivor
             // Diagonal chest harness and a belt make the body read as one worn system.
             foreach (int side in new[] { -1, 1 })
             {
-                tailor.Strap(new Vector3(high.x+side*.153f,shoulders-.090f,chestZ+.140f), new Vector3(low.x+side*.125f,chestMass+.050f,chestZ+.144f), .010f, tailor.W(chest), tailor.W(pelvis), Lining);
+                tailor.Strap(new Vector3(high.x+side*.153f,shoulders-.090f,chestZ+.140f), new Vector3(low.x+side*.125f,waistY+.050f,chestZ+.144f), .010f, tailor.W(chest), tailor.W(pelvis), Lining);
                 for (int t=0;t<6;t++)
                 {
-                    float u=t/5f; var p=Vector3.Lerp(new Vector3(high.x+side*.162f,shoulders-.120f,chestZ+.151f), new Vector3(low.x+side*.142f,chestMass+.070f,chestZ+.150f), u);
+                    float u=t/5f; var p=Vector3.Lerp(new Vector3(high.x+side*.162f,shoulders-.120f,chestZ+.151f), new Vector3(low.x+side*.142f,waistY+.070f,chestZ+.150f), u);
                     tailor.Box(p, new Vector3(.013f,.003f,.003f), tailor.W(chest,pelvis,u), Leather);
                 }
             }
             foreach (int side in new[] { -1, 1 })
             {
-                tailor.Strap(new Vector3(high.x-side*.170f,shoulders-.065f,chestZ+.145f), new Vector3(low.x+side*.140f,chestMass+.055f,chestZ+.135f), .045f, tailor.W(chest), tailor.W(pelvis), Leather);
-                tailor.Strap(new Vector3(high.x-side*.180f,shoulders-.070f,chestZ-.140f), new Vector3(low.x+side*.140f,chestMass+.055f,chestZ-.125f), .043f, tailor.W(chest), tailor.W(pelvis), Leather);
+                tailor.Strap(new Vector3(high.x-side*.170f,shoulders-.065f,chestZ+.145f), new Vector3(low.x+side*.140f,waistY+.055f,chestZ+.135f), .045f, tailor.W(chest), tailor.W(pelvis), Leather);
+                tailor.Strap(new Vector3(high.x-side*.180f,shoulders-.070f,chestZ-.140f), new Vector3(low.x+side*.140f,waistY+.055f,chestZ-.125f), .043f, tailor.W(chest), tailor.W(pelvis), Leather);
             }
             tailor.Box(new Vector3(high.x-.020f,shoulders-.200f,chestZ+.167f), new Vector3(.058f,.045f,.014f), tailor.W(chest), Armor);
             tailor.Loft(new[] { low + Vector3.down*.047f, low + Vector3.up*.015f }, new[] { new Vector2(.18f,.13f), new Vector2(.18f,.13f) },
@@ -140,7 +140,7 @@ namespace SynthSurvivor
 
             // Cloth panel hanging down the back from the shoulders.
             tailor.Quad(new Vector3(high.x-.085f,shoulders+.040f,chestZ-.080f), new Vector3(high.x+.085f,shoulders+.040f,chestZ-.080f),
-                new Vector3(high.x+.130f,chestMass-.220f,chestZ-.175f), new Vector3(high.x-.130f,chestMass-.220f,chestZ-.175f),
+                new Vector3(high.x+.130f,waistY-.220f,chestZ-.175f), new Vector3(high.x-.130f,waistY-.220f,chestZ-.175f),
                 tailor.W(chest), tailor.W(chest), SynthGeometry.Cloth, both:true);
 
             // The head mask is built at reduced scale around the head bone and follows its movement.
@@ -217,36 +217,36 @@ namespace SynthSurvivor
         private static Transform Coat(Transform model, string name, Vector3 hip, int side)
         {
             // The coat hangs from a frame under the pelvis and is skinned to its own three-bone chain.
-            var frameOld=SynthModel.Find(model,"pelvis");
+            var pelvis=SynthModel.Find(model,"pelvis");
             // The frame is a child of the pelvis, so the coat follows it. Its position and
             // rotation come from the load-time hip and the model, not from the pelvis bone's own
             // orientation.
-            var parentFrame=SynthGeometry.Root(frameOld,name+"Frame",Vector3.zero,Quaternion.identity);
+            var parentFrame=SynthGeometry.Root(pelvis,name+"Frame",Vector3.zero,Quaternion.identity);
             parentFrame.position=model.TransformPoint(hip); // capture-pose hip, not the current pelvis bone
             parentFrame.rotation=model.rotation;
             var root=SynthGeometry.Root(parentFrame,name,Vector3.zero,Quaternion.identity);
             var points=new List<Vector3>(); var tris=new List<int>();
-            bool[] works={false,true}; // outer and inner panels
-            foreach(bool working in works)
+            bool[] panels={false,true}; // outer and inner panels
+            foreach(bool back in panels)
             {
               int baseIndex=points.Count;
-              float[] crestDrop=working?new[]{-.66f,-.73f,-.78f,-.76f,-.64f,-.77f,-.81f,-.80f,-.78f,-.68f,-.75f,-.72f,-.62f}
+              float[] crestDrop=back?new[]{-.66f,-.73f,-.78f,-.76f,-.64f,-.77f,-.81f,-.80f,-.78f,-.68f,-.75f,-.72f,-.62f}
                                         :new[]{-.64f,-.72f,-.76f,-.75f,-.68f,-.76f,-.79f,-.77f,-.66f,-.74f,-.71f,-.67f,-.58f};
               // Each panel is a 6-row by 13-column grid; vertex index is baseIndex + row*13 + i.
               // crestDrop must therefore hold exactly 13 values.
               for(int row=0;row<6;row++)for(int i=0;i<13;i++){
                 float t=row/5f, u=i/12f;
-                float width=working?Mathf.Lerp(.012f,.045f,t):Mathf.Lerp(.105f,.170f,t);
-                float outer=Mathf.Lerp(.180f,working?.40f:.345f,t);
+                float width=back?Mathf.Lerp(.012f,.045f,t):Mathf.Lerp(.105f,.170f,t);
+                float outer=Mathf.Lerp(.180f,back?.40f:.345f,t);
                 // The left side reads crestDrop backwards, so its hem profile mirrors the right
                 // one. At row 0, every column sits at -.025, the height of the first coat bone.
-                float crestX=Mathf.Lerp(-.025f,crestDrop[side==1?i:12-i],t);
+                float crestY=Mathf.Lerp(-.025f,crestDrop[side==1?i:12-i],t);
                 // Three shallow bands across the width.
                 float band=Mathf.Sin(u*Mathf.PI*3+.3f)*.027f+Mathf.Sin(u*Mathf.PI)*.018f;
-                // The two panels use opposite z signs, placing the panel with `working` true
+                // The two panels use opposite z signs, placing the panel with `back` true
                 // behind the hip and the other in front.
-                float front=(working?-1:1)*(Mathf.Lerp(.115f,.180f,t)+band*(.30f+t));
-                points.Add(new Vector3(side*Mathf.Lerp(width,outer,u),crestX,front));
+                float front=(back?-1:1)*(Mathf.Lerp(.115f,.180f,t)+band*(.30f+t));
+                points.Add(new Vector3(side*Mathf.Lerp(width,outer,u),crestY,front));
               }
               for(int row=0;row<5;row++)for(int i=0;i<12;i++){
                 int a=baseIndex+row*13+i, b=a+1, c=a+13, d=c+1;
@@ -264,14 +264,14 @@ namespace SynthSurvivor
             points=unique; tris=uniqueTris;
 
             string prefix="SynthCoat"+(side==1?"R":"L")+".";
-            var live=new[]{-.025f,-.280f,-.530f}; // heights of the three coat bones
+            var heights=new[]{-.025f,-.280f,-.530f}; // heights of the three coat bones
             var bones=new Transform[3];
             for(int i=0;i<3;i++)
             {
               bones[i]=SynthGeometry.Root(i==0?root:bones[i-1],prefix+i,Vector3.zero,Quaternion.identity);
               // Each bone is parented to the previous one first and then placed in world space,
               // forming a chain that hangs at x = side*.26.
-              bones[i].position=root.TransformPoint(new Vector3(side*.260f,live[i],0));
+              bones[i].position=root.TransformPoint(new Vector3(side*.260f,heights[i],0));
             }
             var objectRoot=SynthGeometry.Root(root,"LongSplitCoat",Vector3.zero,Quaternion.identity);
             var mesh=new Mesh{name="LongSplitCoat"}; mesh.vertices=points.ToArray(); mesh.triangles=tris.ToArray();
@@ -279,17 +279,17 @@ namespace SynthSurvivor
             // UVs are a planar projection of x and y.
             for(int i=0;i<points.Count;i++){ uvs[i]=new Vector2(points[i].x,points[i].y);
               float y=points[i].y;
-              // At y == live[1], both branches give bone 1 full weight, so the blend is
+              // At y == heights[1], both branches give bone 1 full weight, so the blend is
               // continuous. Worked example: y = -.15 gives t = .125/.255 ≈ .49, so about .51 on
               // bone 0 and .49 on bone 1. Hem points below -.53 clamp to bone 2 only.
-              if(y>=live[1])
+              if(y>=heights[1])
               {
-                float t=Mathf.Clamp01((live[0]-y)/(live[0]-live[1]));
+                float t=Mathf.Clamp01((heights[0]-y)/(heights[0]-heights[1]));
                 weights[i]=new BoneWeight{boneIndex0=0,weight0=1-t,boneIndex1=1,weight1=t};
               }
               else
               {
-                float t=Mathf.Clamp01((live[1]-y)/(live[1]-live[2]));
+                float t=Mathf.Clamp01((heights[1]-y)/(heights[1]-heights[2]));
                 weights[i]=new BoneWeight{boneIndex0=1,weight0=1-t,boneIndex1=2,weight1=t};
               }
             }
@@ -321,7 +321,7 @@ namespace SynthSurvivor
             // stay on root and do not swing with the hem.
             var attach=SynthModel.Find(root,"SynthCoat"+(side==1?"R":"L")+".2");
             if(attach)
-              foreach(var decal in new List<Transform>(((Component)root).GetComponentsInChildren<Transform>(true)))
+              foreach(var decal in new List<Transform>(root.GetComponentsInChildren<Transform>(true)))
                 if(decal.name=="RepairedHemPatch" || decal.name=="HemStitch") decal.SetParent(attach,true);
             return root;
         }

@@ -42,7 +42,7 @@ namespace SynthSurvivor {
    BoneWeight[]weights=copy.boneWeights;bool[]near=new bool[weights.Length];int kept=0;
    // A vertex counts only if more than 0.65 of its weight is on hand bones. Example: 0.5 on hand.r
    // plus 0.5 on a forearm bone gives 0.5, so the vertex is dropped.
-   for(int i=0;i<weights.Length;i++){BoneWeight w=weights[i];float cage=HandWeight(skin,w.boneIndex0,w.weight0)+HandWeight(skin,w.boneIndex1,w.weight1)+HandWeight(skin,w.boneIndex2,w.weight2)+HandWeight(skin,w.boneIndex3,w.weight3);near[i]=cage>.65f;}
+   for(int i=0;i<weights.Length;i++){BoneWeight w=weights[i];float handWeight=HandWeight(skin,w.boneIndex0,w.weight0)+HandWeight(skin,w.boneIndex1,w.weight1)+HandWeight(skin,w.boneIndex2,w.weight2)+HandWeight(skin,w.boneIndex3,w.weight3);near[i]=handWeight>.65f;}
    // A triangle survives only if all three of its vertices do.
    for(int sub=0;sub<copy.subMeshCount;sub++){int[]old=copy.GetTriangles(sub);List<int>keep=new List<int>();for(int i=0;i<old.Length;i+=3){if(near[old[i]]&&near[old[i+1]]&&near[old[i+2]]){keep.Add(old[i]);keep.Add(old[i+1]);keep.Add(old[i+2]);}}copy.SetTriangles(keep,sub);kept+=keep.Count;}
    skin.sharedMesh=copy;skin.updateWhenOffscreen=true;return kept>0;

@@ -146,11 +146,11 @@ namespace SynthSurvivor
             }
 
             // The Ease input reaches 1 at 0.35 s, when the field has grown to full size.
-            float grow = SynthAnimations.Ease(age / 0.35f);
+            float grow = SynthAnimations.Ease(age / BladeDomain.Opening);
             // Fade stays at 1 until duration, then falls linearly to 0 over 0.5 s. At 0.25 s past
             // duration it is 0.5.
             float fade = age > duration ? 1f - Mathf.Clamp01((age - duration) / 0.5f) : 1f;
-            float radius = 14f * SynthArsenal.Size(body) * grow;
+            float radius = BladeDomain.BaseRadius * SynthArsenal.Size(body) * grow;
 
             Draw(edge, radius, 0.08f, 0f, 0f);
             Draw(inner, radius * 0.55f, 0.06f, 0.04f, age * 3f);

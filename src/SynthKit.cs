@@ -161,8 +161,8 @@ namespace SynthSurvivor
             Vector3 delta = transform.position - previous; float length = delta.magnitude;
             if (length < .0001f) return;
             Vector3 direction = delta / length;
-            bool reality = Physics.Raycast(previous, direction, out RaycastHit wall, length, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
-            float first = reality ? wall.distance : length;
+            bool hitWall = Physics.Raycast(previous, direction, out RaycastHit wall, length, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+            float first = hitWall ? wall.distance : length;
             // A sphere cast misses colliders that already overlap its start, so those are caught
             // here with distance 0.
             int close = Physics.OverlapSphereNonAlloc(previous, .12f, overlaps, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
@@ -174,7 +174,7 @@ namespace SynthSurvivor
             for (int i = 0; i < count; i++) Hit(hits[i].collider, hits[i].point, direction, hits[i].distance);
             previous = transform.position;
             // The bolt dies only after enemies in front of the wall have been hit.
-            if (reality) { dead = true; Destroy(gameObject); }
+            if (hitWall) { dead = true; Destroy(gameObject); }
         }
         private void Hit(Collider collider, Vector3 point, Vector3 direction, float distance)
         {
