@@ -50,7 +50,6 @@ namespace SynthSurvivor
             if (sword) sword.Consume();
             if (isAuthority)
             {
-                Vector3 from = characterBody.footPosition;
                 TeleportHelper.TeleportBody(characterBody, arrive, false);
                 // Zeroing velocity stops momentum from before the teleport carrying the body past
                 // the landing point.
@@ -71,7 +70,7 @@ namespace SynthSurvivor
             SynthFx.Area(characterBody, arrive + Vector3.up, radius, Coefficient, 1f, DamageSource.Utility, delegate(CharacterBody x)
             {
                 // Credits SwapKill for each hit target that is no longer alive.
-                if (x.healthComponent && !x.healthComponent.alive) SynthGoals.Done(me, "SwapKill");
+                if (x.healthComponent && !x.healthComponent.alive) SynthGoals.Done(me, SynthGoals.SwapKill);
             });
             Util.PlaySound("Play_merc_sword_impact", gameObject);
             Util.PlaySound("Play_huntress_shift_end", gameObject);

@@ -237,7 +237,7 @@ namespace SynthSurvivor
                 Variant(Skill<BladeSurf>("SYNTH_SURF", "Schwertsurfen", "Umschalten: Surfe auf einem Schwert knapp über dem Boden mit <style=cIsUtility>+70 % Bewegungstempo</style>. Das Schwert ist rutschig: Kurven brauchen Zeit, Tempo baut sich langsam auf und ohne Eingabe bremst es ab. Beim Surfen ist nur M1 nutzbar. Kontakt verursacht <style=cIsDamage>120 % Schaden</style>, Proc 0,2; dasselbe Ziel höchstens alle 0,5 Sekunden. <style=cIsUtility>Springen hält dich in der Luft</style>: Jeder Sprung gibt Flugzeit. Solange sie reicht, gleitest du und steigst mit gehaltenem Sprung (bis 7 m, mehr mit Extrasprüngen); danach fällst du bis zur Landung. Du bleibst verwundbar. Nach Absteigen 3 Sekunden Abklingzeit.", SynthIcons.Make(21), 3f, 1, true, "SynthSurf"), BladeDancer.SurfUnlock),
                 Variant(Skill<ArcaneEchoCast>("SYNTH_AECHO", "Arkanes Echo", "Hinterlasse an deiner Stelle für 4 Sekunden ein arkanes Echo und erhalte 2 Sekunden lang <style=cIsUtility>+60 % Bewegungstempo</style>. Das Echo wiederholt deine M1-Angriffe: Jeder Arkane Impuls und jeder Kreuzhieb kommt vom Echo noch einmal mit <style=cIsDamage>75 % Schaden</style>, auf dein Ziel gerichtet. Mehrere Echos können gleichzeitig stehen. 8 Sekunden Abklingzeit.", SynthIcons.Make(23), 8f, 1, true, "Body"), SynthGoals.FeralUnlock));
             Family(locator.special,
-                Variant(Skill<BladeDomain>("SYNTH_DOMAIN", "Tausend Klingen", "Falte die Hände zum Gebet und lass " + 2.6f.ToString("0.#") + " Sekunden lang Schnitte durch die Luft fliegen, im Umkreis von <style=cIsUtility>" + 14f.ToString("0") + " Metern</style>. Du kannst dich dabei nicht bewegen, nicht springen und keine anderen Fähigkeiten nutzen, nur umschauen. Deine Schwerter wirbeln um dich, und <style=cIsDamage>jeder Gegner im Umkreis wird alle 0,08 Sekunden für 100 % Schaden geschnitten</style> (Proc 0,2). Danach bist du wieder frei.", SynthIcons.Make(12), 30f, 1, true, "SynthStars"), null),
+                Variant(Skill<BladeDomain>("SYNTH_DOMAIN", "Tausend Klingen", "Falte die Hände zum Gebet und lass " + BladeDomain.Duration.ToString("0.#") + " Sekunden lang Schnitte durch die Luft fliegen, im Umkreis von <style=cIsUtility>" + BladeDomain.BaseRadius.ToString("0") + " Metern</style>. Du kannst dich dabei nicht bewegen, nicht springen und keine anderen Fähigkeiten nutzen, nur umschauen. Deine Schwerter wirbeln um dich, und <style=cIsDamage>jeder Gegner im Umkreis wird alle 0,08 Sekunden für 100 % Schaden geschnitten</style> (Proc 0,2). Danach bist du wieder frei.", SynthIcons.Make(12), 30f, 1, true, "SynthStars"), null),
                 Variant(Skill<Starbreak>("SYNTH_SPECIAL", "Klingengericht", "Halten: Zielgebiet markieren. Loslassen: Ein riesiges Schwert kracht herab, vier Klingen schießen über Kreuz hinterher, dann bricht alles auf: <style=cIsDamage>1400 % Flächenschaden</style>, Proc 1,0, Radius 9,75 Meter, zieht leichte Gegner zur Mitte. Der Boden brennt danach 4 Sekunden violett (<style=cIsDamage>50 % alle 0,5 Sekunden</style>). 30 Sekunden Abklingzeit.", SpecialIcon, 30f, 1, true, "SynthStars"), SynthGoals.GerichtUnlock),
                 Variant(Skill<TarnfeldCast>("SYNTH_VEIL", "Tarnfeld", "Halten: Zielgebiet markieren. Loslassen: Errichte für 10 Sekunden ein Tarnfeld mit 8 Metern Grundradius, vergrößert durch Einklang (bis +64 %). Verbündete darin sind unsichtbar. Angreifen deckt auf und verhindert für 1 Sekunde erneute Feldtarnung. Nach Verlassen hält die Tarnung 1,5 Sekunden nach. 30 Sekunden Abklingzeit.", SynthVeil.Icon, 30f, 1, true, "SynthStars"), SynthVeil.Unlock));
 
@@ -252,8 +252,8 @@ namespace SynthSurvivor
             // The NetworkStateMachine only syncs machines listed in its private stateMachines
             // array. New machines are appended so they get networked and the existing ones keep
             // their positions.
-            FieldInfo collection = typeof(NetworkStateMachine).GetField("stateMachines", Flags);
-            List<EntityStateMachine> machines = new List<EntityStateMachine>((EntityStateMachine[])collection.GetValue(network));
+            FieldInfo stateMachinesField = typeof(NetworkStateMachine).GetField("stateMachines", Flags);
+            List<EntityStateMachine> machines = new List<EntityStateMachine>((EntityStateMachine[])stateMachinesField.GetValue(network));
             // These names must match the machine argument of the skills above. A skill naming a
             // machine that is neither here nor already on the Seeker clone gets no machine to run
             // in.
@@ -263,7 +263,7 @@ namespace SynthSurvivor
                 machine.initialStateType = new SerializableEntityStateType(typeof(Idle)); machine.mainStateType = machine.initialStateType;
                 machines.Add(machine);
             }
-            collection.SetValue(network, machines.ToArray());
+            stateMachinesField.SetValue(network, machines.ToArray());
             BodyPrefab.AddComponent<SynthController>();
             BodyPrefab.AddComponent<SynthDabInput>();
             BodyPrefab.AddComponent<SynthArsenal>();

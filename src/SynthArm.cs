@@ -19,28 +19,28 @@ namespace SynthSurvivor
    lowerAxis=lower.InverseTransformDirection(hand.position-lower.position).normalized;
    upperLength=Vector3.Distance(upper.position,lower.position);lowerLength=Vector3.Distance(lower.position,hand.position);
    upperRest=Quaternion.Inverse(root.rotation)*upper.rotation;handToLower=Quaternion.Inverse(hand.rotation)*lower.rotation;
-   Transform thumb=SynthModel.Find(root,"finger1.1"+side),pinky=SynthModel.Find(root,"finger4.1"+side),fingerOne=SynthModel.Find(root,"finger2.1"+side);
+   Transform thumb=SynthModel.Find(root,"finger1.1"+side),pinky=SynthModel.Find(root,"finger4.1"+side),indexFinger=SynthModel.Find(root,"finger2.1"+side);
    // sideSign flips the cross product so the palm normal points out of the palm on both mirrored
    // hands.
-   Vector3 pointing=(fingerOne.position-hand.position).normalized,palm=Vector3.Cross(thumb.position-pinky.position,pointing).normalized*sideSign;
+   Vector3 pointing=(indexFinger.position-hand.position).normalized,palm=Vector3.Cross(thumb.position-pinky.position,pointing).normalized*sideSign;
    fingerForward=hand.InverseTransformDirection(pointing);palmNormal=hand.InverseTransformDirection(palm);
    acrossPalm=hand.InverseTransformDirection(Vector3.ProjectOnPlane(thumb.position-pinky.position,pointing).normalized);
    Quaternion modelHandFrame=Quaternion.LookRotation(pointing,palm);handToGrip=Quaternion.Inverse(modelHandFrame)*hand.rotation;
    // The grip point sits 55% of the way from the wrist to the base of finger 2.
-   gripInHand=hand.InverseTransformPoint(Vector3.Lerp(hand.position,fingerOne.position,0.55f));
+   gripInHand=hand.InverseTransformPoint(Vector3.Lerp(hand.position,indexFinger.position,0.55f));
    foreach(Transform joint in hand.GetComponentsInChildren<Transform>(true))
    {
     // IK helper bones are excluded so only real finger joints are posed.
     string logical=SynthModel.Logical(joint.name);if(!(logical.StartsWith("finger")||logical.StartsWith("thumb"))||logical.Contains("ik")||logical.Contains("IK"))continue;
     Transform child=joint.childCount>0?joint.GetChild(0):null;int segment=1;
     for(Transform p=joint.parent;p!=null&&p!=hand;p=p.parent)segment++;
-    Vector3 local=child?(child.position-joint.position).normalized:(joint.position-joint.parent.position).normalized;
+    Vector3 boneDirection=child?(child.position-joint.position).normalized:(joint.position-joint.parent.position).normalized;
     // This expects a digit right after "finger". Thumbs get 0.
     int number=logical.StartsWith("finger")?logical[6]-'0':0;
     // The rest rotation comes from the prefab so it is not taken from an instance that is already
     // posed.
     Transform template=SynthModel.Find(Plugin.BodyPrefab.GetComponent<ModelLocator>().modelTransform,joint.name);
-    fingers.Add(new Finger{Joint=joint,LocalRest=template?template.localRotation:joint.localRotation,FlexAxis=joint.InverseTransformDirection(hand.TransformDirection(Vector3.Cross(fingerForward,-palmNormal).normalized)),HandRest=Quaternion.Inverse(hand.rotation)*joint.rotation,Axis=joint.InverseTransformDirection(local),RestDirection=hand.InverseTransformDirection(local),Segment=Mathf.Clamp(segment,1,3),Number=number,Thumb=logical.StartsWith("thumb")});
+    fingers.Add(new Finger{Joint=joint,LocalRest=template?template.localRotation:joint.localRotation,FlexAxis=joint.InverseTransformDirection(hand.TransformDirection(Vector3.Cross(fingerForward,-palmNormal).normalized)),HandRest=Quaternion.Inverse(hand.rotation)*joint.rotation,Axis=joint.InverseTransformDirection(boneDirection),RestDirection=hand.InverseTransformDirection(boneDirection),Segment=Mathf.Clamp(segment,1,3),Number=number,Thumb=logical.StartsWith("thumb")});
    }
   }
   public Vector3 GripPosition=>hand.TransformPoint(gripInHand);

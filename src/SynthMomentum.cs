@@ -35,13 +35,13 @@ namespace SynthSurvivor
             ContentAddition.AddBuffDef(RushBuff);
             RecalculateStatsAPI.GetStatCoefficients += delegate (CharacterBody body, RecalculateStatsAPI.StatHookEventArgs args)
             {
-                int s = body.GetBuffCount(Buff);
-                if (s > 0)
+                int stacks = body.GetBuffCount(Buff);
+                if (stacks > 0)
                 {
                     // Each stack adds 10% attack and move speed, so the Max of 5 stacks gives
                     // +50%.
-                    args.attackSpeedMultAdd += PerStack * s;
-                    args.moveSpeedMultAdd += PerStack * s;
+                    args.attackSpeedMultAdd += PerStack * stacks;
+                    args.moveSpeedMultAdd += PerStack * stacks;
                 }
                 // Rush adds a flat 60% move speed on top of the stacks and does not stack itself.
                 if (body.HasBuff(RushBuff)) args.moveSpeedMultAdd += RushSpeed;

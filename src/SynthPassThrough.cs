@@ -23,7 +23,7 @@ namespace SynthSurvivor
             depth[m] = d + 1;
             // Each Begin reapplies the mask using the saved original, never the already stripped
             // one.
-            m.Motor.CollidableLayers = (LayerMask)(saved[m] & ~LayerIndex.enemyBody.mask.value);
+            m.Motor.CollidableLayers = saved[m] & ~LayerIndex.enemyBody.mask.value;
         }
 
         public static void End(CharacterMotor m)
@@ -37,7 +37,7 @@ namespace SynthSurvivor
                 depth.Remove(m);
                 if (saved.TryGetValue(m, out int value))
                 {
-                    m.Motor.CollidableLayers = (LayerMask)value;
+                    m.Motor.CollidableLayers = value;
                     saved.Remove(m);
                 }
             }

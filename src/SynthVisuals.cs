@@ -104,13 +104,13 @@ namespace SynthSurvivor
             // mirrored by direction, and sin(kπ) pushes it forward mid-swing.
             System.Func<float, Vector3> offset = k =>
             {
-                float a0 = Mathf.Lerp(160f, -20f, k) * Mathf.Deg2Rad;
-                return pivot + new Vector3(dir * Mathf.Cos(a0) * radius, Mathf.Sin(a0) * radius * .35f, (fps ? .25f : .45f) + Mathf.Sin(k * Mathf.PI) * (fps ? .55f : .8f));
+                float angle = Mathf.Lerp(160f, -20f, k) * Mathf.Deg2Rad;
+                return pivot + new Vector3(dir * Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius * .35f, (fps ? .25f : .45f) + Mathf.Sin(k * Mathf.PI) * (fps ? .55f : .8f));
             };
             System.Func<float, Quaternion> facing = k =>
             {
-                float a1 = Mathf.Lerp(160f, -20f, k) * Mathf.Deg2Rad;
-                return Quaternion.FromToRotation(Vector3.up, new Vector3(dir * Mathf.Cos(a1), Mathf.Sin(a1) * .35f, .35f).normalized);
+                float angle = Mathf.Lerp(160f, -20f, k) * Mathf.Deg2Rad;
+                return Quaternion.FromToRotation(Vector3.up, new Vector3(dir * Mathf.Cos(angle), Mathf.Sin(angle) * .35f, .35f).normalized);
             };
             // Progress runs in three phases. From 0 to .32 the sword moves from rest to the arc
             // start, from .32 to .58 it sweeps the arc, and from .58 to 1 it eases back. fromOrbit

@@ -24,7 +24,7 @@ namespace SynthSurvivor
             Gesture("PalmBlastPrep", "FireGauntlet.playbackRate", .35f);
             // The preview object is created in OnEnter and destroyed in OnExit. Any exit path must
             // keep that destroy.
-            var pv = new GameObject("SynthVeilPreview"); preview = pv.AddComponent<LineRenderer>();
+            preview = new GameObject("SynthVeilPreview").AddComponent<LineRenderer>();
             preview.positionCount = 65; preview.startWidth = preview.endWidth = .07f;
             preview.sharedMaterial = SynthVisuals.Glow;
         }
@@ -32,7 +32,7 @@ namespace SynthSurvivor
         {
             base.FixedUpdate();
             target = SynthArsenal.Target(characterBody);
-            float r = 8f * arsenal.RadiusMultiplier;
+            float r = SynthVeil.BaseRadius * arsenal.RadiusMultiplier;
             // 65 points at steps of PI/32 run from 0 to 2*PI. The last point lands on the first,
             // which closes the ring. Radius is 8 times RadiusMultiplier.
             for (int i = 0; i < 65; i++) { float a = i*Mathf.PI/32f; preview.SetPosition(i, target + new Vector3(Mathf.Cos(a)*r, .08f, Mathf.Sin(a)*r)); }
@@ -57,7 +57,7 @@ namespace SynthSurvivor
     /// </summary>
     public sealed class SynthVeilField : NetworkBehaviour
     {
-        public float Radius = 8f, EndsAt; public TeamIndex Team; public int Palette;
+        public float Radius = SynthVeil.BaseRadius, EndsAt; public TeamIndex Team; public int Palette;
         private float nextTick; private Transform shell; private LineRenderer rim;
         private static Material mist, voidDome; private static bool domeTried;
 
@@ -82,8 +82,8 @@ namespace SynthSurvivor
             if (!mist)
             {
                 var src = new GameObject("SynthVeilMaterialSource");
-                var src2 = src.AddComponent<SpriteRenderer>();
-                mist = new Material(src2.sharedMaterial); mist.mainTexture = Texture2D.whiteTexture;
+                var sprite = src.AddComponent<SpriteRenderer>();
+                mist = new Material(sprite.sharedMaterial); mist.mainTexture = Texture2D.whiteTexture;
                 Destroy(src);
                 mist.name = "SynthVeilTransparent"; mist.color = new Color(.52f,.30f,.9f,.065f);
             }
@@ -164,14 +164,14 @@ namespace SynthSurvivor
         /// <summary>
         /// Each field tick pushes the window out to 1.5s past the latest touch.
         /// </summary>
-        public void Touch() { if (!NetworkServer.active) return; until = Time.time + 1.5f; Refresh(); }
+        public void Touch() { if (!NetworkServer.active) return; until = Time.time + SynthVeil.Linger; Refresh(); }
         private void Attack(GenericSkill skill)
         {
             // Only combat skills reveal the body, and only while it is inside a veil window.
             if (!NetworkServer.active || !skill || !skill.skillDef || !skill.skillDef.isCombatSkill || Time.time > until) return;
             // The field keeps touching every .05s, so a body that stays inside recloaks 1s after
             // its last attack.
-            lockedUntil = Time.time + 1f; RemoveCloak();
+            lockedUntil = Time.time + SynthVeil.AttackLock; RemoveCloak();
         }
         private void Refresh()
         {
