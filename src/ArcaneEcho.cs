@@ -67,7 +67,7 @@ namespace SynthSurvivor
                 if (b is Animator) continue;
                 b.enabled = false;
             }
-            foreach (Animator man in e.ghost.GetComponentsInChildren<Animator>(true)) man.enabled = false;
+            foreach (Animator animator in e.ghost.GetComponentsInChildren<Animator>(true)) animator.enabled = false;
             // Colliders are disabled so the ghost neither blocks movement nor takes hits.
             foreach (Collider c in e.ghost.GetComponentsInChildren<Collider>(true)) c.enabled = false;
             Material revealed = typeof(CharacterModel).GetField("revealedMaterial", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null) as Material;

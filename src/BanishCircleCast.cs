@@ -66,7 +66,7 @@ namespace SynthSurvivor
             b.owner = owner;
             b.began = Time.time;
             b.size = SynthArsenal.Size(owner);
-            b.from = owner.corePosition + Vector3.up * Flight;
+            b.from = owner.corePosition + Vector3.up * 0.3f;
             b.centre = SynthMagicFx.Ground(at) + Vector3.up * 1.2f; // hovering above the ground
             // The first damage tick comes 0.5 s after arrival, 0.8 s after the cast.
             b.nextTick = Time.time + Flight + Tick;
@@ -159,7 +159,7 @@ namespace SynthSurvivor
                 // The burst: arcs flying out of the centre.
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector2 d = Random.insideUnitCircle * Radius * TickCoefficient;
+                    Vector2 d = Random.insideUnitCircle * Radius * 0.8f;
                     SynthAirSlash.Create(at + new Vector3(d.x, Random.Range(-0.8f, 1.2f), d.y), Random.Range(2.5f, 4f));
                 }
                 int burstKills = 0;
@@ -210,7 +210,7 @@ namespace SynthSurvivor
                 // not pulled.
                 if (body.characterMotor && Util.HasEffectiveAuthority(body.gameObject))
                 {
-                    body.characterMotor.velocity = Vector3.Lerp(body.characterMotor.velocity, pull.normalized * Pull * (body.isChampion ? Flight : 1f), 0.25f);
+                    body.characterMotor.velocity = Vector3.Lerp(body.characterMotor.velocity, pull.normalized * Pull * (body.isChampion ? 0.3f : 1f), 0.25f);
                 }
                 else if (body.rigidbody && Util.HasEffectiveAuthority(body.gameObject) && !body.isChampion)
                 {
@@ -222,7 +222,7 @@ namespace SynthSurvivor
             if (NetworkServer.active && Time.time >= nextTick)
             {
                 nextTick += Tick;
-                SynthFx.Area(owner, at, Radius, TickCoefficient, Flight, DamageSource.Secondary);
+                SynthFx.Area(owner, at, Radius, TickCoefficient, 0.3f, DamageSource.Secondary);
             }
         }
     }

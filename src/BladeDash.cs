@@ -21,7 +21,7 @@ namespace SynthSurvivor
         private float paused;
         private readonly Dictionary<HealthComponent, float> struck = new Dictionary<HealthComponent, float>();
         public const float Distance = 16f;
-        public const float Time_ = 0.5f;
+        public const float Duration = 0.5f;
 
         public override void OnEnter()
         {
@@ -57,7 +57,7 @@ namespace SynthSurvivor
                 {
                     // Only the increase in eased distance since the last tick is added, so the
                     // total moved follows the curve exactly once.
-                    float curved = Distance * SynthAnimations.Ease(Mathf.Clamp01(progress / Time_));
+                    float curved = Distance * SynthAnimations.Ease(Mathf.Clamp01(progress / Duration));
                     characterMotor.rootMotion += dir * (curved - moved);
                     moved = curved;
                     // Horizontal velocity is zeroed so that root motion alone moves the body.
@@ -79,7 +79,7 @@ namespace SynthSurvivor
                 paused += each;
                 Util.PlaySound("Play_merc_sword_impact", gameObject);
             }
-            if (isAuthority && progress >= Time_) outer.SetNextStateToMain();
+            if (isAuthority && progress >= Duration) outer.SetNextStateToMain();
         }
 
         public override void OnExit()

@@ -52,7 +52,7 @@ namespace SynthSurvivor
                 if (flat.magnitude > Radius || Mathf.Abs(target.y-centre.y) > Radius || !victims.Add(h.healthComponent)) continue;
                 SynthAirSlash.Create(target, Mathf.Clamp((h.healthComponent.body ? h.healthComponent.body.radius : 1f)*2.4f,1.6f,6f));
                 // Visual slashes play on every machine, and only the server deals damage.
-                if (NetworkServer.active) BladeDancer.Hit(characterBody, h, 1f*tickShare, Proc, DamageSource.Special);
+                if (NetworkServer.active) BladeDancer.Hit(characterBody, h, Coefficient*tickShare, Proc, DamageSource.Special);
             }
             for (int i=0; i<4; i++) { var o=UnityEngine.Random.insideUnitCircle*Radius*.95f; SynthAirSlash.Create(centre+new Vector3(o.x,UnityEngine.Random.Range(.3f,3.2f),o.y),UnityEngine.Random.Range(2.2f,5.5f)); }
             if (victims.Count > 0) Util.PlaySound("Play_merc_sword_impact", gameObject);

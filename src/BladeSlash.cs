@@ -82,7 +82,7 @@ namespace SynthSurvivor
             }
             flat.Normalize();
             Util.PlaySound(heavy ? "Play_merc_sword_impact" : "Play_merc_m1_hard_swing", gameObject);
-            bool struck = Cut(characterBody.corePosition, flat, range, size, heavy, 1f, DamageSource.Primary);
+            bool hit = Cut(characterBody.corePosition, flat, range, size, heavy, 1f, DamageSource.Primary);
             if (arsenal.EchoLive)
             {
                 // Echo: 0.75-share cuts fired from the echo spots, toward the target.
@@ -95,11 +95,11 @@ namespace SynthSurvivor
                     {
                         f = flat;
                     }
-                    Cut(spot, f.normalized, range, size, heavy, 0.75f, DamageSource.Utility);
+                    Cut(spot, f.normalized, range, size, heavy, ArcaneEchoCast.SlashShare, DamageSource.Utility);
                 }
             }
             // Only a hit by the main cut grants momentum; echo hits do not.
-            if (struck)
+            if (hit)
             {
                 SynthMomentum.Grant(characterBody);
             }

@@ -146,8 +146,8 @@ namespace SynthSurvivor
    float t=Time.time-began;
    // The 4-second burn plus a 1.2-second fade, the longest flame lifetime, so the stopped flames
    // can die out before the object goes.
-   if (t>4f+1.2f) { Destroy(gameObject); return; }
-   float grow=Mathf.Clamp01(t/0.3f),fade=t>4f?1f-Mathf.Clamp01((t-4f)/1.2f):1f,pulse=0.75f+0.25f*Mathf.Sin(t*9f);
+   if (t>Duration+1.2f) { Destroy(gameObject); return; }
+   float grow=Mathf.Clamp01(t/0.3f),fade=t>Duration?1f-Mathf.Clamp01((t-Duration)/1.2f):1f,pulse=0.75f+0.25f*Mathf.Sin(t*9f);
    for (int i=0;i<cracks.Count;i++)
    {
     // At least two points so a line is always drawn; at t=0.2, grow is 0.67 and 4 of the 6 points
@@ -158,7 +158,7 @@ namespace SynthSurvivor
     cracks[i].widthMultiplier=0.22f*pulse*fade;
     var c=cracks[i].startColor; c.a=fade; cracks[i].startColor=c;
    }
-   if (t>4f) foreach (var f in flames) if (f && f.isEmitting) f.Stop(true,ParticleSystemStopBehavior.StopEmitting); // let them burn out
+   if (t>Duration) foreach (var f in flames) if (f && f.isEmitting) f.Stop(true,ParticleSystemStopBehavior.StopEmitting); // let them burn out
   }
   private void FixedUpdate()
   {
@@ -275,7 +275,7 @@ namespace SynthSurvivor
     var landing=SynthMagicFx.Ground(c.centre+new Vector3(Mathf.Cos(a),0f,Mathf.Sin(a))*c.Radius);
     c.post.Add(landing);
     c.start.Add(SynthVisuals.SlotPosition(owner,i,owner.corePosition+Vector3.up));
-    c.swords.Add(SynthFx.TrailSword(o.transform,"CageSword"+i,c.start[i],Hold,Rip));
+    c.swords.Add(SynthFx.TrailSword(o.transform,"CageSword"+i,c.start[i],1.4f,0.22f));
     }
    c.threads=o.AddComponent<LineRenderer>(); c.threads.useWorldSpace=true; c.threads.loop=true; c.threads.positionCount=count;
    c.threads.widthMultiplier=0.06f; c.threads.sharedMaterial=SynthAirSlash.Material;
@@ -337,7 +337,7 @@ namespace SynthSurvivor
     ripped=true; threads.enabled=false;
     // Half a unit wider than the binding ring, to catch bodies at its edge.
     SynthFx.Area(owner,centre,Radius+0.5f,Coefficient,1f,DamageSource.Secondary);
-    for (int i=0;i<10;i++) { var a=UnityEngine.Random.insideUnitCircle*Radius; SynthAirSlash.Create(centre+new Vector3(a.x,UnityEngine.Random.Range(0.4f,2.4f),a.y),UnityEngine.Random.Range(2.5f,BaseRadius)); }
+    for (int i=0;i<10;i++) { var a=UnityEngine.Random.insideUnitCircle*Radius; SynthAirSlash.Create(centre+new Vector3(a.x,UnityEngine.Random.Range(0.4f,2.4f),a.y),UnityEngine.Random.Range(2.5f,4.5f)); }
     RoR2.Util.PlaySound("Play_merc_sword_impact",gameObject);
    }
    if (t>Fly+Hold+Rip+0.25f) Destroy(gameObject);

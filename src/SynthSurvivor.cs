@@ -57,9 +57,9 @@ namespace SynthSurvivor {
         /// barrier. The return value is true whenever cloak was up, on every machine.
         /// </summary>
         public bool BeginAttack() {
-            bool a = body && body.HasBuff(RoR2Content.Buffs.Cloak);
-            LastAttackAmbush = a;
-            if (NetworkServer.active && a) {
+            bool cloaked = body && body.HasBuff(RoR2Content.Buffs.Cloak);
+            LastAttackAmbush = cloaked;
+            if (NetworkServer.active && cloaked) {
                 // Cloak() already counts a cloak it applied itself. This catches cloak from other
                 // sources, so each cloak period gets its own sequence number.
                 if (!wasCloaked) CloakSequence++;
@@ -69,7 +69,7 @@ namespace SynthSurvivor {
                 GrantBarrier();
                 wasCloaked = false;
             }
-            return a;
+            return cloaked;
         }
         void GrantBarrier() {
             if (NetworkServer.active && body && body.healthComponent && body.healthComponent.alive) {
